@@ -5,6 +5,8 @@ using RhinoLaserGRBL.UI;
 
 namespace RhinoLaserGRBL;
 
+// RunScript from inside a command runs only for a command marked as a script runner.
+[CommandStyle(Style.ScriptRunner)]
 public class RhinoLaserGRBLCommand : Command
 {
     public static RhinoLaserGRBLCommand Instance { get; private set; }

@@ -2,7 +2,6 @@ using Rhino;
 using Rhino.Geometry;
 using RhinoLaserGRBL.Diagnostics;
 using RhinoLaserGRBL.Geometry;
-using RhinoLaserGRBL.Performance;
 using RhinoLaserGRBL.Settings;
 
 namespace RhinoLaserGRBL.GCode;

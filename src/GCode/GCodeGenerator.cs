@@ -285,7 +285,7 @@ namespace RhinoLaserGRBL.GCode
             if (source == null) return null;
             // Kerf offset applies only to closed curves in Line mode. Fill and fill-plus-line use
             // the source geometry unchanged.
-            if (rule == null || rule.Mode != LaserProcessMode.Line || rule.Kerf == KerfCompensation.None || rule.KerfMm <= 0.0001 || !source.IsClosed)
+            if (rule == null || rule.Mode != LaserProcessMode.Line || rule.Kerf == KerfCompensation.Center || rule.KerfMm <= 0.0001 || !source.IsClosed)
                 return source.DuplicateCurve();
             try
             {

@@ -5,10 +5,8 @@ using RhinoLaserGRBL.Controllers;
 using RhinoLaserGRBL.Diagnostics;
 using RhinoLaserGRBL.GCode;
 using RhinoLaserGRBL.GRBL;
-using RhinoLaserGRBL.Imaging;
 using RhinoLaserGRBL.Licensing;
 using RhinoLaserGRBL.Profiles;
-using RhinoLaserGRBL.Safety;
 using RhinoLaserGRBL.Settings;
 using RhinoLaserGRBL.Toolpath;
 using System;
@@ -181,6 +179,8 @@ public sealed partial class LaserPanel : Panel
         _tabs.Pages.Add(new TabPage { Text = "IMAGE", Content = BuildImageTab() });
         _tabs.Pages.Add(new TabPage { Text = "TOOLS", Content = BuildAdvancedTab() });
         _tabs.Pages.Add(new TabPage { Text = "⚙", Content = BuildSettingsTab() });
+        // The job page comes last so that TOOLS keeps index 4, which UpdateGlobalActionVisibility uses.
+        _tabs.Pages.Add(new TabPage { Text = "JOB", Content = BuildJobTab() });
 
         _frameButton = BigIconButton("⌗", "FRAME",
             "Trace the outside boundary of the current job without firing the laser.",
@@ -225,9 +225,8 @@ public sealed partial class LaserPanel : Panel
 
         _headConduit.Enabled = true;
         _workspaceConduit.Enabled = true;
-        // redraw is false because the panel is still being constructed and no viewport redraw is
-        // needed yet.
-        RefreshWorkspaceFromSettings(redraw: false);
+        // The document bed is not re-created because the panel is still being constructed.
+        RefreshWorkspaceFromSettings(recreateDocumentBed: false);
         RefreshRules();
         // Connection, the first-run wizard and the license notice are deferred to the UI loop so
         // they run after the panel is created and shown, not inside the constructor.

@@ -182,7 +182,7 @@ namespace RhinoLaserGRBL.UI
 
         private void ChooseImage(object sender, EventArgs e)
         {
-            var dialog = new OpenFileDialog { MultiSelect = false, Title = "Import image for laser engraving" };
+            var dialog = new Eto.Forms.OpenFileDialog { MultiSelect = false, Title = "Import image for laser engraving" };
             dialog.Filters.Add(new FileFilter("Images", ".png", ".jpg", ".jpeg", ".bmp"));
             // With MultiSelect off, only the first returned filename is used; an empty or
             // whitespace name leaves the current image unchanged.

@@ -213,6 +213,9 @@ namespace RhinoLaserGRBL.UI
         private void OnStatus(GrblStatus s)
         {
             _lastStatus = s;
+            // Labels belong to the UI thread; the steps below only choose the texts, which the
+            // UI block at the end applies.
+            string jobText = null, progressText = null;
 
             // Each status report advances at most one step of the cancel sequence: unlock if in
             // alarm, then on idle stop the laser and move to work X0 Y0, then on a later idle
@@ -245,7 +248,7 @@ namespace RhinoLaserGRBL.UI
                     _cancelPending = false;
                     _cancelUnlockSent = false;
                     _cancelHomeSent = false;
-                    _jobInfo.Text = "CANCELLED • HOME";
+                    jobText = "CANCELLED • HOME";
                 }
             }
             else if (_homingPending)
@@ -261,7 +264,7 @@ namespace RhinoLaserGRBL.UI
                         {
                             Connection.SendLine("$H");
                             _homingCommandSent = true;
-                            _jobInfo.Text = "HOMING CYCLE • WAITING FOR LIMIT SWITCHES";
+                            jobText = "HOMING CYCLE • WAITING FOR LIMIT SWITCHES";
                             Diagnostics.AppLog.Info("GRBL $H sent after reset/ready state.");
                         }
                         catch (Exception ex)
@@ -288,8 +291,8 @@ namespace RhinoLaserGRBL.UI
                         _referenceState = MachineReferenceState.Ready;
                         _homingPending = false;
                         _homingCommandSent = false;
-                        _jobInfo.Text = "HOMING COMPLETE • X0 Y0 READY";
-                        _progressState.Text = "READY";
+                        jobText = "HOMING COMPLETE • X0 Y0 READY";
+                        progressText = "READY";
                         Diagnostics.AppLog.Info("GRBL homing complete; work origin established at homed X0 Y0.");
                     }
                     catch (Exception ex)
@@ -307,8 +310,8 @@ namespace RhinoLaserGRBL.UI
                     _referenceState = MachineReferenceState.Unknown;
                     _homingPending = false;
                     _homingCommandSent = false;
-                    _jobInfo.Text = "HOMING FAILED • check switches / GRBL $22 configuration";
-                    _progressState.Text = "HOMING FAILED";
+                    jobText = "HOMING FAILED • check switches / GRBL $22 configuration";
+                    progressText = "HOMING FAILED";
                     Diagnostics.AppLog.Warn("GRBL homing ended in ALARM. Automatic unlock was intentionally not sent.");
                 }
             }
@@ -370,6 +373,8 @@ namespace RhinoLaserGRBL.UI
             // through AsyncInvoke.
             Application.Instance.AsyncInvoke(() =>
             {
+                if (jobText != null) _jobInfo.Text = jobText;
+                if (progressText != null) _progressState.Text = progressText;
                 _position.Text = "X " + s.WorkX.ToString("0.0") + "  Y " + s.WorkY.ToString("0.0");
                 _moveState.Text = s.IsIdle && _originSet
                     ? "READY for manual movement."

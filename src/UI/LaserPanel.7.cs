@@ -248,12 +248,6 @@ namespace RhinoLaserGRBL.UI
             if (!TryBuildDocumentJob(out LaserJob job, out string info))
                 return;
 
-            // The ids are replaced, not added to, so only this job's curves are marked DONE when
-            // it finishes.
-            _pendingDoneIds.Clear();
-            foreach (var id in job.SourceObjectIds)
-                _pendingDoneIds.Add(id);
-
             _jobInfo.Text = "BUFFER READY • " + info;
             _progressState.Text = "READY TO RUN • precompiled";
 
@@ -270,6 +264,13 @@ namespace RhinoLaserGRBL.UI
             if (MessageBox.Show("PREFLIGHT CHECK\n\n" + preflight.ToDisplayText() + "\n\n" + info + "\n\nExecute laser job?", "START",
                 MessageBoxButtons.YesNo, MessageBoxType.Warning, MessageBoxDefaultButton.Default) != DialogResult.Yes)
                 return;
+
+            // The ids are replaced, not added to, so only this job's curves are marked DONE when
+            // it finishes. They are taken only now that the job starts, so a failed preflight or a
+            // NO answer leaves nothing for the next stream to mark.
+            _pendingDoneIds.Clear();
+            foreach (var id in job.SourceObjectIds)
+                _pendingDoneIds.Add(id);
 
             BeginJobTiming(job);
             _jobInfo.Text = "RUNNING • " + info;

@@ -5,7 +5,6 @@ using RhinoLaserGRBL.Controllers;
 using RhinoLaserGRBL.Diagnostics;
 using RhinoLaserGRBL.GCode;
 using RhinoLaserGRBL.GRBL;
-using RhinoLaserGRBL.Imaging;
 using RhinoLaserGRBL.Settings;
 using RhinoLaserGRBL.Toolpath;
 using System;
