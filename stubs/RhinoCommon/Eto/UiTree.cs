@@ -177,7 +177,8 @@ namespace HeadlessEto
         /// <summary>
         /// "<label> <value>": sets the first editor (text box or area, stepper, drop-down, check box,
         /// colour picker) that follows the Label with that text (any case, a trailing ':' ignored)
-        /// in tree order within the same panel or window — or a check box with that text. The label
+        /// in tree order within the same panel or window — or a check box with that text, or a text
+        /// box showing that placeholder (its only label, as for the raw GRBL command box). The label
         /// may be quoted; otherwise the longest leading words that name a label are the label. The
         /// first reachable label wins (SearchOrder).
         /// </summary>
@@ -197,10 +198,11 @@ namespace HeadlessEto
             foreach (var (label, value) in tries)
             {
                 List<int> at = Enumerable.Range(0, nodes.Count).Where(i =>
-                    (nodes[i].Control is Label l && Same(l.Text, label)) || (nodes[i].Control is CheckBox c && Same(c.Text, label))).ToList();
+                    (nodes[i].Control is Label l && Same(l.Text, label)) || (nodes[i].Control is CheckBox c && Same(c.Text, label))
+                    || (nodes[i].Control is TextBox tb && Same(tb.PlaceholderText, label))).ToList();
                 if (at.Count == 0) continue;
                 int pick = at.FirstOrDefault(i => nodes[i].Reachable, at[0]);
-                Node editor = nodes[pick].Control is CheckBox ? nodes[pick] : null;
+                Node editor = nodes[pick].Control is CheckBox or TextBox ? nodes[pick] : null;
                 Label passed = null; // a later label met on the way, named in the answer
                 for (int i = pick + 1; editor == null && i < nodes.Count && nodes[i].Depth > 0; i++)
                 {
@@ -323,7 +325,7 @@ namespace HeadlessEto
                 CheckBox x => $"[{(x.Checked == true ? "x" : " ")}] {x.Text}",
                 RadioButton r => $"({(r.Checked ? "o" : " ")}) {r.Text}",
                 TextArea a => TextAreaText(a),
-                TextBox t => "textbox " + Quote(t.Text) + (t.ReadOnly ? " (read-only)" : ""),
+                TextBox t => "textbox " + Quote(t.Text) + (string.IsNullOrEmpty(t.PlaceholderText) ? "" : $" (placeholder {Quote(t.PlaceholderText)})") + (t.ReadOnly ? " (read-only)" : ""),
                 NumericStepper s => "stepper " + s.Value.ToString("F" + Math.Clamp(s.DecimalPlaces, 0, 15), CultureInfo.InvariantCulture),
                 ListControl list => $"dropdown {Quote(list.SelectedIndex >= 0 && list.SelectedIndex < ItemTexts(list).Count ? ItemTexts(list)[list.SelectedIndex] : "")} of [{string.Join(" | ", ItemTexts(list))}]",
                 ProgressBar p => $"progress {p.Value}/{p.MaxValue}",
