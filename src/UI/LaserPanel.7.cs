@@ -503,6 +503,8 @@ namespace RhinoLaserGRBL.UI
             _homingPending = false;
             _homingCommandSent = false;
             _headConduit.Hide();
+            // FRAME and SEND follow at once; after a disconnect no status report would update them.
+            UpdatePrimaryButtonState();
             // A redraw failure must not stop the warning being logged. The reference is already
             // cleared at this point.
             try { RhinoDoc.ActiveDoc?.Views.Redraw(); } catch { }
