@@ -35,10 +35,6 @@ namespace RhinoLaserGRBL.Licensing;
 /// </remarks>
 internal sealed class LicenseManager
 {
-    /// <summary>
-    /// Far larger than any real license; a bigger file is refused before it is decoded.
-    /// </summary>
-    private const int MaxLicenseFileBytes = 64 * 1024;
     private static readonly string[] DateFormats =
     {
         "yyyy-MM-dd", "yyyy-MM-dd'T'HH:mm:ssK", "yyyy-MM-dd'T'HH:mm:ss.FFFFFFFK", "yyyy-MM-dd'T'HH:mm:ss"
@@ -111,9 +107,7 @@ internal sealed class LicenseManager
 
     /// <summary>
     /// Verifies the file and installs a copy of exactly the verified bytes. Any problem throws
-    /// with a readable Message and leaves the installed license as it was. A license that is valid
-    /// but cannot run this version (expired, or updates ended before this release) is refused too,
-    /// because installing it would end a running trial without enabling anything.
+    /// with a readable Message and leaves the installed license as it was.
     /// </summary>
     public LicenseStatus ImportLicense(string path)
     {
@@ -125,13 +119,6 @@ internal sealed class LicenseManager
             string machineId = EnsureMachineId();
             byte[] content = ReadLicenseBytes(path);
             LicenseData data = Verify(content, machineId);
-
-            DateTime now = DateTime.UtcNow;
-            if (data.ExpiresUtc.HasValue && now >= data.ExpiresUtc.Value)
-                throw new InvalidDataException("This license expired on " + Date(data.ExpiresUtc.Value) + ". Request a renewed license.");
-            if (data.MaintenanceUntilUtc.HasValue && data.MaintenanceUntilUtc.Value < ProductInfo.ReleaseDateUtc)
-                throw new InvalidDataException("This license covers updates released until " + Date(data.MaintenanceUntilUtc.Value) +
-                    ", but this version was released on " + Date(ProductInfo.ReleaseDateUtc) + ". Renew the update entitlement or use an earlier version.");
 
             try
             {
@@ -457,11 +444,8 @@ internal sealed class LicenseManager
     {
         try
         {
-            var info = new FileInfo(path);
-            if (!info.Exists)
-                throw new InvalidDataException("The license file was not found: " + info.Name);
-            if (info.Length > MaxLicenseFileBytes)
-                throw new InvalidDataException("The file is too large to be a RhinoLaserGRBL license.");
+            if (!File.Exists(path))
+                throw new InvalidDataException("The license file was not found: " + Path.GetFileName(path));
             return File.ReadAllBytes(path);
         }
         catch (InvalidDataException)

@@ -373,6 +373,8 @@ namespace RhinoLaserGRBL.UI
             // through AsyncInvoke.
             Application.Instance.AsyncInvoke(() =>
             {
+                // A report still queued when DISCONNECT ran must not overwrite the OFFLINE state.
+                if (!Connection.IsConnected) return;
                 if (jobText != null) _jobInfo.Text = jobText;
                 if (progressText != null) _progressState.Text = progressText;
                 _position.Text = "X " + s.WorkX.ToString("0.0") + "  Y " + s.WorkY.ToString("0.0");

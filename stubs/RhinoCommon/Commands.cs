@@ -9,9 +9,6 @@ namespace Rhino.Commands
         Cancel = 1,
         Nothing = 2,
         Failure = 3,
-        UnknownCommand = 4,
-        CancelModelessDialog = 5,
-        ExitRhino = 0x0FFFFFFF,
     }
 
     public enum RunMode
@@ -24,11 +21,7 @@ namespace Rhino.Commands
     public enum Style
     {
         None = 0,
-        Hidden = 1,
         ScriptRunner = 2,
-        Transparent = 4,
-        DoNotRepeat = 8,
-        NotUndoable = 16,
     }
 
     /// <summary>Marks a command class; ScriptRunner lets it start scripts (RhinoApp.RunScript).</summary>

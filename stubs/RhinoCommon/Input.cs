@@ -8,9 +8,6 @@ namespace Rhino.Input
     {
         NoResult = 0,
         Cancel = 1,
-        Nothing = 2,
-        Option = 3,
-        Number = 4,
         String = 7,
     }
 }
@@ -25,13 +22,8 @@ namespace Rhino.Input.Custom
 
         public void SetCommandPrompt(string prompt) => _prompt = prompt ?? string.Empty;
 
-        /// <summary>Cancel for GetResult.Cancel (or nothing got yet), Nothing for GetResult.Nothing, otherwise Success.</summary>
-        public Result CommandResult() => _result switch
-        {
-            GetResult.Cancel or GetResult.NoResult => Result.Cancel,
-            GetResult.Nothing => Result.Nothing,
-            _ => Result.Success,
-        };
+        /// <summary>Cancel for GetResult.Cancel (or nothing got yet), otherwise Success.</summary>
+        public Result CommandResult() => _result is GetResult.Cancel or GetResult.NoResult ? Result.Cancel : Result.Success;
 
         public string StringResult() => _string;
 

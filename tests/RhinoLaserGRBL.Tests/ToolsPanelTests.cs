@@ -179,12 +179,13 @@ public class ToolsPanelTests
     [Fact]
     public void RemoveLocalLicenseAsksFirstThenDeletesTheLicenseFile()
     {
+        // The panel opens first, so its startup notice does not see the file written below.
+        Ui.Click("TOOLS", "LICENSE");
         string installed = Licensing.LicenseFilePath;
         Directory.CreateDirectory(Path.GetDirectoryName(installed));
         File.WriteAllText(installed, "Product=RhinoLaserGRBL\nSignature=AAAA\n");
         try
         {
-            Ui.Click("TOOLS", "LICENSE");
             Assert.Contains("Remove the local signed license from this computer?", Ui.ClickTranscript(new[] { "REMOVE LOCAL LICENSE" }, "n"));
             Assert.True(File.Exists(installed));
 
