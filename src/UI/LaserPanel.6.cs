@@ -239,7 +239,7 @@ namespace RhinoLaserGRBL.UI
                         Connection.SendLine("G21");
                         // Return to work origin uses G1 at the travel feed, not G0, with M5 and S0
                         // sent first so the beam is off during the move.
-                        Connection.SendLine("G1 X0 Y0 F" + Settings.TravelFeedMmMin.ToString("0.###"));
+                        Connection.SendLine("G1 X0 Y0 F" + Settings.TravelFeedMmMin.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture));
                     }
                     catch { }
                 }

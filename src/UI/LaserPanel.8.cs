@@ -240,8 +240,9 @@ public sealed partial class LaserPanel : Panel
         }
 
         // G91 makes the jog relative and G21 sets millimetres; only the delta is sent, and the
-        // absolute target is used only for the check.
-        string line = $"$J=G91G21X{dx:0.###}Y{dy:0.###}F{feed:0.###}";
+        // absolute target is used only for the check. Invariant numbers, so a decimal-comma
+        // locale still sends valid G-code.
+        string line = FormattableString.Invariant($"$J=G91G21X{dx:0.###}Y{dy:0.###}F{feed:0.###}");
         try
         {
             Connection.SendLine(line);
@@ -266,7 +267,7 @@ public sealed partial class LaserPanel : Panel
             Connection.SendLine("G21");
             // The move to 0,0 is absolute in millimetres at travel feed, with the laser off and
             // power zero sent first.
-            Connection.SendLine($"G1 X0 Y0 F{Settings.TravelFeedMmMin:0.###}");
+            Connection.SendLine(FormattableString.Invariant($"G1 X0 Y0 F{Settings.TravelFeedMmMin:0.###}"));
         }
         catch
         {

@@ -253,6 +253,22 @@ public class GrblDeviceTests : IClassFixture<LaserDevice>
         LaserDevice.WaitPage("label \"X 0.0  Y 0.0\"");
         _device.WaitFor(s => s.IsIdle, "idle at the origin");
         Assert.Contains("Movement would leave the 350 × 350 mm workspace.", Ui.ClickTranscript(new[] { "X-" }));
+
+        // A decimal-comma locale still sends a point: GRBL refuses "X0,5".
+        var culture = Ui.Run(() => System.Globalization.CultureInfo.CurrentCulture);
+        Ui.Run(() => System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE"));
+        try
+        {
+            Ui.Set("Step mm 0.5");
+            mark = _device.Mark();
+            Jog("X+", "X 0,5  Y 0,0");
+            _device.Expect(mark, "> $J=G91G21X0.5Y0F1000");
+        }
+        finally
+        {
+            Ui.Set("Step mm 10");
+            Ui.Run(() => System.Globalization.CultureInfo.CurrentCulture = culture);
+        }
     }
 
     [Fact]
