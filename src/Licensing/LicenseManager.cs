@@ -70,15 +70,7 @@ internal sealed class LicenseManager
     /// <summary>
     /// Runs in the plug-in's OnLoad, which has no error handling, so it never throws.
     /// </summary>
-    public void Initialize()
-    {
-        lock (_sync)
-        {
-            try { EnsureMachineId(); }
-            catch (Exception ex) { AppLog.Warn("Machine ID unavailable: " + ex.Message); }
-        }
-        Refresh();
-    }
+    public void Initialize() => Refresh();
 
     /// <summary>
     /// Never throws: any failure becomes State Invalid with the reason in Summary.
@@ -182,6 +174,11 @@ internal sealed class LicenseManager
             return Invalid("The installed license is not valid: " + ex.Message, machineId);
         }
 
+        // As for the trial, the clock is checked against the last recorded use, so setting it back
+        // cannot revive an expired license.
+        if (data.ExpiresUtc.HasValue)
+            now = LatestUse(now, machineId);
+
         LicenseState state;
         string summary;
         if (data.ExpiresUtc.HasValue && now >= data.ExpiresUtc.Value)
@@ -216,6 +213,19 @@ internal sealed class LicenseManager
             MaintenanceDaysRemaining = DaysUntil(now, data.MaintenanceUntilUtc),
             MaxActivations = data.MaxActivations
         };
+    }
+
+    /// <summary>
+    /// The later of now and the trial marker's last recorded use, which advances to now.
+    /// </summary>
+    private static DateTime LatestUse(DateTime now, string machineId)
+    {
+        TrialRecord record = TrialStore.LoadOrCreate(TrialFilePath, machineId);
+        if (now < record.LastSeenUtc)
+            return record.LastSeenUtc;
+        record.LastSeenUtc = now;
+        TrialStore.Save(TrialFilePath, record);
+        return now;
     }
 
     private LicenseStatus EvaluateTrial(string machineId)
