@@ -50,8 +50,6 @@ namespace Rhino.Commands
 
         public abstract string EnglishName { get; }
 
-        public virtual string LocalName => EnglishName;
-
         protected abstract Result RunCommand(RhinoDoc doc, RunMode mode);
 
         /// <summary>Result of the most recent command that finished.</summary>

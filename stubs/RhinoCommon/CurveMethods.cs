@@ -40,12 +40,13 @@ namespace Rhino.Geometry
                 double tm = 0.5 * (t0 + t1);
                 Point3d pm = c.PointAt(tm);
                 double length = p0.DistanceTo(p1);
+                var segment = new Line(p0, p1);
                 bool split = depth < 24 && (minimumLength <= 0 || length > minimumLength) &&
                     ((maximumLength > 0 && length > maximumLength) ||
-                     DistanceToSegment(pm, p0, p1) > tolerance ||
-                     DistanceToSegment(c.PointAt(0.5 * (t0 + tm)), p0, p1) > tolerance ||
-                     DistanceToSegment(c.PointAt(0.5 * (tm + t1)), p0, p1) > tolerance ||
-                     (angleTolerance > 0 && length > tolerance && Angle(pm - p0, p1 - pm) > angleTolerance));
+                     segment.DistanceTo(pm, true) > tolerance ||
+                     segment.DistanceTo(c.PointAt(0.5 * (t0 + tm)), true) > tolerance ||
+                     segment.DistanceTo(c.PointAt(0.5 * (tm + t1)), true) > tolerance ||
+                     (angleTolerance > 0 && length > tolerance && Vector3d.VectorAngle(pm - p0, p1 - pm) > angleTolerance));
                 if (!split)
                 {
                     result.Add(p1);
@@ -161,24 +162,6 @@ namespace Rhino.Geometry
             }
             double s = ((b.X - a.X) * b.Dy - (b.Y - a.Y) * b.Dx) / cross;
             return (a.X + s * a.Dx, a.Y + s * a.Dy);
-        }
-
-        private static double DistanceToSegment(Point3d p, Point3d a, Point3d b)
-        {
-            Vector3d ab = b - a;
-            double len2 = ab.SquareLength;
-            if (len2 < 1e-24)
-                return p.DistanceTo(a);
-            double t = Math.Clamp(((p - a) * ab) / len2, 0, 1);
-            return p.DistanceTo(a + t * ab);
-        }
-
-        private static double Angle(Vector3d a, Vector3d b)
-        {
-            double la = a.Length, lb = b.Length;
-            if (la < 1e-12 || lb < 1e-12)
-                return 0;
-            return Math.Acos(Math.Clamp((a * b) / (la * lb), -1, 1));
         }
     }
 }

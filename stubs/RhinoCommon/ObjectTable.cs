@@ -18,10 +18,6 @@ namespace Rhino.DocObjects.Tables
 
         internal ObjectTable(RhinoDoc doc) { _doc = doc; }
 
-        public RhinoDoc Document => _doc;
-
-        public int Count { get { lock (_sync) return _objects.Count; } }
-
         public Guid AddPolyline(IEnumerable<Point3d> points) => AddPolyline(points, null);
 
         public Guid AddPolyline(IEnumerable<Point3d> points, ObjectAttributes attributes)
@@ -37,17 +33,9 @@ namespace Rhino.DocObjects.Tables
         public Guid AddLine(Point3d from, Point3d to, ObjectAttributes attributes)
             => from.DistanceTo(to) <= 0 ? Guid.Empty : Add(new LineCurve(from, to), attributes);
 
-        public Guid AddCurve(Curve curve) => AddCurve(curve, null);
-
-        public Guid AddCurve(Curve curve, ObjectAttributes attributes) => Add(curve?.DuplicateCurve(), attributes);
-
-        public Guid AddMesh(Mesh mesh) => AddMesh(mesh, null);
-
         public Guid AddMesh(Mesh mesh, ObjectAttributes attributes) => Add(mesh?.Duplicate(), attributes);
 
-        public Guid AddTextDot(TextDot dot) => AddTextDot(dot, null);
-
-        public Guid AddTextDot(TextDot dot, ObjectAttributes attributes) => Add(dot?.Duplicate(), attributes);
+        public Guid AddTextDot(TextDot dot) => Add(dot?.Duplicate(), null);
 
         private Guid Add(GeometryBase geometry, ObjectAttributes attributes)
         {

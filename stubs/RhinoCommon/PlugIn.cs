@@ -8,8 +8,6 @@ namespace Rhino.PlugIns
     public enum LoadReturnCode
     {
         Success = 1,
-        ErrorShowDialog = 0,
-        ErrorNoDialog = -1,
     }
 
     public abstract class PlugIn

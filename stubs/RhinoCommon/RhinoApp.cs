@@ -13,8 +13,6 @@ namespace Rhino
         /// <summary>Writes one line to the command line (standard output).</summary>
         public static void WriteLine(string message) => Console.WriteLine(message);
 
-        public static void WriteLine() => Console.WriteLine();
-
         /// <summary>
         /// Runs a script as if typed at the command line: the first word names a registered
         /// command (English name, any case, prefixes "_", "-" and "!" allowed; "-" runs it

@@ -7,10 +7,10 @@ namespace Rhino
     {
         private RhinoDoc()
         {
-            Layers = new LayerTable(this);
+            Layers = new LayerTable();
             Objects = new ObjectTable(this);
-            Materials = new MaterialTable(this);
-            Views = new ViewTable(this);
+            Materials = new MaterialTable();
+            Views = new ViewTable();
         }
 
         /// <summary>The document commands and the panel work on; set by Create.</summary>

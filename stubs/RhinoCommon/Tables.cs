@@ -1,6 +1,5 @@
 // Stand-in for Rhino's RhinoCommon API: Rhino.DocObjects.Tables LayerTable, MaterialTable and
 // ViewTable (Layer and Material themselves come from Rhino3dm).
-using System.Drawing;
 using Rhino.Display;
 
 namespace Rhino.DocObjects.Tables
@@ -14,9 +13,7 @@ namespace Rhino.DocObjects.Tables
         private readonly object _sync = new object();
         private readonly List<Layer> _layers = new List<Layer>();
 
-        internal LayerTable(RhinoDoc doc) { Document = doc; }
-
-        public RhinoDoc Document { get; }
+        internal LayerTable() { }
 
         public int Count { get { lock (_sync) return _layers.Count; } }
 
@@ -64,9 +61,6 @@ namespace Rhino.DocObjects.Tables
             }
         }
 
-        public int Add(string layerName, Color layerColor)
-            => Add(new Layer { Name = layerName, Color = layerColor });
-
         /// <summary>Index of the layer whose full path ("Parent::Child", any case) is layerPath.</summary>
         public int FindByFullPath(string layerPath, int notFoundReturnValue)
         {
@@ -79,13 +73,6 @@ namespace Rhino.DocObjects.Tables
                 }
                 return notFoundReturnValue;
             }
-        }
-
-        /// <summary>The first layer named layerName (any case, any parent), or null.</summary>
-        public Layer FindName(string layerName)
-        {
-            lock (_sync)
-                return _layers.FirstOrDefault(l => string.Equals(l.Name, layerName, StringComparison.OrdinalIgnoreCase));
         }
 
         /// <summary>True when the layer or one of its parents is locked.</summary>
@@ -123,11 +110,7 @@ namespace Rhino.DocObjects.Tables
         private readonly object _sync = new object();
         private readonly List<Material> _materials = new List<Material>();
 
-        internal MaterialTable(RhinoDoc doc) { Document = doc; }
-
-        public RhinoDoc Document { get; }
-
-        public int Count { get { lock (_sync) return _materials.Count; } }
+        internal MaterialTable() { }
 
         public Material this[int index]
         {
@@ -156,9 +139,7 @@ namespace Rhino.DocObjects.Tables
     {
         private readonly object _sync = new object();
 
-        internal ViewTable(RhinoDoc doc) { Document = doc; }
-
-        public RhinoDoc Document { get; }
+        internal ViewTable() { }
 
         /// <summary>What the last Redraw drew (empty before the first).</summary>
         public DisplayPipeline LastPipeline { get; private set; } = new DisplayPipeline();

@@ -2,7 +2,7 @@
 // stand-in for the one Rhino gives plug-ins), loads the RhinoLaserGRBL plug-in the way Rhino does,
 // opens an empty document, then runs each line of standard input — the plug-in's commands by name,
 // plus the few verbs a person needs in place of Rhino's viewport and mouse (see Usage). The Eto
-// queue (Invoke/AsyncInvoke, timers) is pumped between lines and while waiting for input.
+// queue (Invoke/AsyncInvoke) is pumped between lines and while waiting for input.
 using System.Collections.Concurrent;
 using System.Globalization;
 using System.Reflection;
@@ -44,14 +44,6 @@ namespace RhinoHost
             HeadlessPlatform.EnsureApplication();
             s_platform = HeadlessPlatform.Current;
             s_input.WhileWaiting = () => s_platform.Pump();
-            s_platform.ModalLoop = until =>
-            {
-                while (!until())
-                {
-                    string line = Console.In.ReadLine();
-                    if (line == null || !Execute(line)) return;
-                }
-            };
 
             Assembly assembly = Assembly.Load(new AssemblyName("RhinoLaserGRBL"));
             PlugIn plugIn = PlugIn.LoadPlugIn(assembly, out string error);

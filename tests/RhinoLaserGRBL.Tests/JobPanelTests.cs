@@ -191,6 +191,36 @@ public class JobPanelTests
     }
 
     [Fact]
+    public void HideBedAndHideHeadToggleTheViewportOverlays()
+    {
+        RhinoDoc doc = Ui.NewDocument();
+        Line[] Drawn() => doc.Views.LastPipeline.Lines.Select(l => l.Line).ToArray();
+        Ui.Run(doc.Views.Redraw);
+        // The bed outline: the rectangle from 0,0 that the workspace overlay draws.
+        Point3d x = Drawn().Single(l => l.From == Point3d.Origin).To, y = Drawn().Single(l => l.To == Point3d.Origin).From;
+        Line[] outline = { new(Point3d.Origin, x), new(x, new Point3d(x.X, y.Y, 0)), new(new Point3d(x.X, y.Y, 0), y), new(y, Point3d.Origin) };
+        Assert.All(outline, line => Assert.Contains(line, Drawn()));
+        try
+        {
+            Ui.Click("MOVE", "HIDE BED");
+            Assert.DoesNotContain(Drawn(), outline.Contains);
+            Assert.Contains("button [▦  SHOW BED]", Ui.Show());
+            Ui.Click("SHOW BED");
+            Assert.All(outline, line => Assert.Contains(line, Drawn()));
+            Assert.Contains("button [▦  HIDE BED]", Ui.Show());
+            Ui.Click("HIDE HEAD");
+            Assert.Contains("button [◎  SHOW HEAD]", Ui.Show());
+            Ui.Click("SHOW HEAD");
+            Assert.Contains("button [◎  HIDE HEAD]", Ui.Show());
+        }
+        finally
+        {
+            foreach (string shown in new[] { "SHOW BED", "SHOW HEAD" })
+                if (Ui.Show().Contains(shown)) Ui.Click(shown);
+        }
+    }
+
+    [Fact]
     public void MotionIsRefusedWhileNoControllerIsConnected()
     {
         Ui.Click("MOVE");

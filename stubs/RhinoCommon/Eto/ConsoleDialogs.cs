@@ -1,7 +1,7 @@
-// Headless stand-in for the Eto platform Rhino provides: MessageBox, OpenFileDialog,
-// SaveFileDialog and SelectFolderDialog on the console. Each prints its text to standard output
-// and reads the answer or the path from Console.In (which a host may replace); end of input
-// answers No / Cancel. OK-only message boxes read nothing.
+// Headless stand-in for the Eto platform Rhino provides: MessageBox (OK or Yes/No), OpenFileDialog
+// and SaveFileDialog on the console. Each prints its text to standard output and reads the answer
+// or the path from Console.In (which a host may replace); end of input answers No / Cancel.
+// OK-only message boxes read nothing.
 using Eto.Forms;
 
 namespace HeadlessEto
@@ -21,40 +21,24 @@ namespace HeadlessEto
                 Console.WriteLine("  [OK]");
                 return DialogResult.Ok;
             }
-            string choices = buttons switch
-            {
-                MessageBoxButtons.OKCancel => "OK/Cancel",
-                MessageBoxButtons.YesNoCancel => "Yes/No/Cancel",
-                _ => "Yes/No",
-            };
-            string answer = Ask($"  {choices}? ")?.Trim().ToLowerInvariant();
-            bool yes = answer is "y" or "yes" or "ok";
-            bool cancel = answer is null or "c" or "cancel";
-            return buttons switch
-            {
-                MessageBoxButtons.OKCancel => yes ? DialogResult.Ok : DialogResult.Cancel,
-                MessageBoxButtons.YesNoCancel => yes ? DialogResult.Yes : cancel ? DialogResult.Cancel : DialogResult.No,
-                _ => yes ? DialogResult.Yes : DialogResult.No,
-            };
+            string answer = Ask("  Yes/No? ")?.Trim().ToLowerInvariant();
+            return answer is "y" or "yes" or "ok" ? DialogResult.Yes : DialogResult.No;
         }
 
         internal static DialogResult ShowFileDialog(HandlerProxy dialog)
         {
             Type kind = dialog.HandlerInterface;
-            bool folder = kind == typeof(SelectFolderDialog.IHandler);
             bool open = kind == typeof(OpenFileDialog.IHandler);
             string name = kind.DeclaringType?.Name ?? kind.Name;
             Console.WriteLine($"[{name}] {dialog["Title"]}");
-            if (!folder && dialog.Filters().Count > 0)
+            if (dialog.Filters().Count > 0)
                 Console.WriteLine("  filters: " + string.Join("; ", dialog.Filters().Select(f => f.Name + " (" + string.Join(" ", f.Extensions ?? Array.Empty<string>()) + ")")));
 
-            string baseDir = folder ? null : (dialog["Directory"] as Uri)?.LocalPath;
-            string suggested = folder ? dialog["Directory"] as string : open ? null : dialog["FileName"] as string;
+            string baseDir = (dialog["Directory"] as Uri)?.LocalPath;
+            string suggested = open ? null : dialog["FileName"] as string;
             while (true)
             {
-                string answer = Ask(string.IsNullOrEmpty(suggested)
-                    ? $"  {(folder ? "folder" : "file name")}: "
-                    : $"  {(folder ? "folder" : "file name")} [{suggested}]: ");
+                string answer = Ask(string.IsNullOrEmpty(suggested) ? "  file name: " : $"  file name [{suggested}]: ");
                 if (answer == null)
                     return DialogResult.Cancel;
                 answer = answer.Trim().Trim('"');
@@ -63,12 +47,12 @@ namespace HeadlessEto
                 if (string.IsNullOrEmpty(answer))
                     return DialogResult.Cancel;
                 string path = Path.GetFullPath(answer, baseDir ?? Directory.GetCurrentDirectory());
-                if (folder ? !Directory.Exists(path) : open && !File.Exists(path))
+                if (open && !File.Exists(path))
                 {
                     Console.WriteLine($"  not found: {path}");
                     continue;
                 }
-                dialog.Preset(folder ? "Directory" : "FileName", path);
+                dialog.Preset("FileName", path);
                 return DialogResult.Ok;
             }
         }

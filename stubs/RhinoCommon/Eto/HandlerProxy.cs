@@ -24,8 +24,6 @@ namespace HeadlessEto
         private bool _isControl;
         private double _lastStepperValue;          // NumericStepper: last value reported as changed
         private INotifyCollectionChanged _observed; // ListControl: the DataStore being watched
-        private DateTime _nextTick;                 // UITimer
-        private TaskCompletionSource<bool> _modal;  // Dialog.ShowModal / ShowModalAsync
 
         private static readonly ConcurrentDictionary<(Type, string), PropertyInfo> s_props = new();
         private static readonly ConcurrentDictionary<(Type, string), object> s_defaults = new();
@@ -95,10 +93,6 @@ namespace HeadlessEto
                 return StepperValue();
             if (Is<OpenFileDialog.IHandler>() && name == "Filenames")
                 return Get("FileName", typeof(string)) is string f && f.Length > 0 ? new[] { f } : Array.Empty<string>();
-            if (name == "PrimaryScreen" || (name == "Screen" && type == typeof(Screen)))
-                return _platform.PrimaryScreen;
-            if (name == "Screens" && Is<Screen.IScreensHandler>())
-                return new[] { _platform.PrimaryScreen };
             lock (_bag)
             {
                 if (_bag.TryGetValue(name, out object value))
@@ -155,10 +149,10 @@ namespace HeadlessEto
                 case "Increment" when Is<NumericStepper.IHandler>(): return 1d;
                 case "MaxValue" when Is<NumericStepper.IHandler>(): return double.MaxValue;
                 case "MinValue" when Is<NumericStepper.IHandler>(): return double.MinValue;
-                case "IsActive" or "QuitIsSupported": return true;
+                case "IsActive": return true;
                 case "CommonModifier": return Keys.Control;
                 case "AlternateModifier": return Keys.Alt;
-                case "LogicalPixelSize" or "Scale" or "RealScale": return 1f;
+                case "LogicalPixelSize": return 1f;
             }
             Type widgetType = Widget?.GetType() ?? _iface.DeclaringType;
             if (widgetType != null)
@@ -304,23 +298,6 @@ namespace HeadlessEto
                 case "RunIteration" when Is<Application.IHandler>():
                     _platform.Pump();
                     return null;
-                case "Run" when Is<Application.IHandler>():
-                    Preset("Quit", false);
-                    Raise("OnInitialized");
-                    _platform.ModalLoop(() => Get<bool>("Quit"));
-                    return null;
-                case "Quit" when Is<Application.IHandler>():
-                    Preset("Quit", true);
-                    return null;
-
-                // UITimer
-                case "Start" when Is<UITimer.IHandler>():
-                    _nextTick = DateTime.UtcNow + TimeSpan.FromSeconds(Get<double>("Interval"));
-                    _platform.StartTimer(this);
-                    return null;
-                case "Stop" when Is<UITimer.IHandler>():
-                    _platform.StopTimer(this);
-                    return null;
 
                 // TextArea
                 case "Append" when Is<TextArea.IHandler>():
@@ -336,59 +313,25 @@ namespace HeadlessEto
                     else if (index <= selected) Preset("SelectedIndex", selected + 1);
                     return null;
                 }
-                case "RemoveTab":
-                {
-                    int count = Get<int>("TabCount") - 1, index = (int)args[0], selected = Get<int>("SelectedIndex");
-                    Preset("TabCount", count);
-                    if (index < selected) Preset("SelectedIndex", selected - 1);
-                    else if (index == selected) Set("SelectedIndex", Math.Min(selected, count - 1));
-                    return null;
-                }
-                case "ClearTabs":
-                    Preset("TabCount", 0);
-                    Set("SelectedIndex", -1);
-                    return null;
 
                 // FileDialog filters
                 case "InsertFilter":
                     Filters().Insert((int)args[0], (FileFilter)args[1]);
-                    return null;
-                case "RemoveFilter":
-                    Filters().RemoveAt((int)args[0]);
-                    return null;
-                case "ClearFilters":
-                    Filters().Clear();
                     return null;
 
                 // Windows
                 case "Show" when Is<Form.IHandler>():
                     Opened();
                     return null;
-                case "ShowModal" when Is<Dialog.IHandler>():
-                    Opened();
-                    _modal = new TaskCompletionSource<bool>();
-                    _platform.ModalLoop(() => _modal.Task.IsCompleted);
-                    return null;
-                case "ShowModalAsync" when Is<Dialog.IHandler>():
-                    Opened();
-                    _modal = new TaskCompletionSource<bool>();
-                    return _modal.Task;
                 case "Close" when Is<Window.IHandler>():
                     Closed();
                     return null;
 
-                // MessageBox, file and folder dialogs: on the console.
+                // MessageBox and file dialogs: on the console.
                 case "ShowDialog" when Is<MessageBox.IHandler>():
                     return ConsoleDialogs.ShowMessageBox(this, (Control)args[0]);
                 case "ShowDialog" when Is<CommonDialog.IHandler>():
                     return ConsoleDialogs.ShowFileDialog(this);
-
-                case "MeasureString" when Is<Font.IHandler>():
-                    float em = Get<float>("Size");
-                    return new SizeF(((string)args[0] ?? "").Length * em * 0.6f, em * 1.3f);
-                case "PointToScreen":
-                case "PointFromScreen":
-                    return args[0];
             }
             if (method.ReturnType == typeof(void))
                 return null;
@@ -406,7 +349,7 @@ namespace HeadlessEto
         }
 
         // Create(...) overloads keep their arguments by parameter name (width/height as Size);
-        // fonts keep family name, size and style.
+        // system fonts (the only kind made here) get family name, size and style.
         private void Created(MethodInfo method, object[] args)
         {
             ParameterInfo[] ps = method.GetParameters();
@@ -417,31 +360,16 @@ namespace HeadlessEto
             {
                 if (_bag.TryGetValue("Width", out object w) && _bag.TryGetValue("Height", out object h) && HasSize)
                     _bag["Size"] = new Size((int)w, (int)h);
-                if (Is<FontFamily.IHandler>() && _bag.TryGetValue("FamilyName", out object n))
-                    _bag["Name"] = n;
-                if (Is<Font.IHandler>())
+                if (Is<Font.IHandler>() && _bag.TryGetValue("SystemFont", out object sys))
                 {
-                    if (_bag.TryGetValue("SystemFont", out object sys))
-                    {
-                        _bag["FamilyName"] = "Segoe UI";
-                        _bag["Size"] = (float?)args[1] ?? 9f;
-                        _bag["FontStyle"] = (SystemFont)sys == SystemFont.Bold ? FontStyle.Bold : FontStyle.None;
-                    }
-                    else if (_bag.TryGetValue("Family", out object fam) && fam is FontFamily family)
-                    {
-                        _bag["FamilyName"] = family.Name;
-                        _bag["FontStyle"] = _bag.TryGetValue("Style", out object st) ? st : FontStyle.None;
-                    }
-                    else if (_bag.TryGetValue("Typeface", out object tf) && tf is FontTypeface typeface)
-                    {
-                        _bag["FamilyName"] = typeface.Family?.Name;
-                        _bag["FontStyle"] = typeface.FontStyle;
-                    }
+                    _bag["FamilyName"] = "Segoe UI";
+                    _bag["Size"] = (float?)args[1] ?? 9f;
+                    _bag["FontStyle"] = (SystemFont)sys == SystemFont.Bold ? FontStyle.Bold : FontStyle.None;
                 }
             }
         }
 
-        // ---------------------------------------------------------------- windows, timers
+        // ---------------------------------------------------------------- windows
 
         private void Opened()
         {
@@ -461,16 +389,6 @@ namespace HeadlessEto
             if (Widget is Window window)
                 _platform.WindowClosed(window);
             Raise("OnClosed");
-            _modal?.TrySetResult(true);
-        }
-
-        internal void TickIfDue()
-        {
-            DateTime now = DateTime.UtcNow;
-            if (now < _nextTick)
-                return;
-            _nextTick = now + TimeSpan.FromSeconds(Math.Max(0.001, Get<double>("Interval")));
-            Raise("OnElapsed");
         }
 
         // ---------------------------------------------------------------- callbacks

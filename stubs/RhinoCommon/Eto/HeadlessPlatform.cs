@@ -3,9 +3,8 @@
 // every widget's state in memory: one HandlerProxy answers for every Eto handler interface.
 // What a real platform does and this one keeps: widgets' changed events are raised when a value
 // changes; Application.Invoke/AsyncInvoke are queued for the UI thread and run when the host calls
-// Pump(); UITimers tick on Pump by real elapsed time; MessageBox and file dialogs talk on the
-// console (ConsoleDialogs); and WPF's thread rule: a control used from a thread other than the one
-// that created it throws InvalidOperationException.
+// Pump(); MessageBox and file dialogs talk on the console (ConsoleDialogs); and WPF's thread rule:
+// a control used from a thread other than the one that created it throws InvalidOperationException.
 using System.Collections.Concurrent;
 using System.Reflection;
 using Eto;
@@ -19,9 +18,7 @@ namespace HeadlessEto
         public const string WrongThreadMessage = "The calling thread cannot access this object because a different thread owns it.";
 
         private readonly ConcurrentQueue<Action> _queue = new ConcurrentQueue<Action>();
-        private readonly List<HandlerProxy> _timers = new List<HandlerProxy>();
         private readonly List<Window> _openWindows = new List<Window>();
-        private Screen _screen;
 
         public override string ID => "Headless";
         public override bool IsDesktop => true;
@@ -31,14 +28,10 @@ namespace HeadlessEto
 
         public bool IsUIThread => Environment.CurrentManagedThreadId == UIThreadId;
 
-        /// <summary>Set when a queued action or a timer tick throws; the default prints it to stderr
-        /// and goes on (Rhino reports UI exceptions and keeps running).</summary>
+        /// <summary>Set when a queued action throws; the default prints it to stderr and goes on
+        /// (Rhino reports UI exceptions and keeps running).</summary>
         public Action<Exception> UnhandledException { get; set; } =
             ex => Console.Error.WriteLine("Unhandled exception on the UI thread: " + ex);
-
-        /// <summary>Runs a modal loop (Dialog.ShowModal) until the condition is true. The default pumps
-        /// and sleeps; a host that reads commands can run its own loop instead.</summary>
-        public Action<Func<bool>> ModalLoop { get; set; }
 
         public static HeadlessPlatform Current => Platform.Instance as HeadlessPlatform;
 
@@ -61,7 +54,6 @@ namespace HeadlessEto
 
         public HeadlessPlatform()
         {
-            ModalLoop = until => { while (!until()) { Pump(); Thread.Sleep(20); } };
             var etoAssembly = typeof(Widget).Assembly;
             foreach (Type type in etoAssembly.GetExportedTypes())
             {
@@ -74,7 +66,7 @@ namespace HeadlessEto
             }
         }
 
-        /// <summary>Opened windows (Form.Show, Dialog.ShowModal) not yet closed, oldest first.</summary>
+        /// <summary>Opened windows (Form.Show) not yet closed, oldest first.</summary>
         public IReadOnlyList<Window> OpenWindows { get { lock (_openWindows) return _openWindows.ToList(); } }
 
         internal void WindowOpened(Window w) { lock (_openWindows) if (!_openWindows.Contains(w)) _openWindows.Add(w); }
@@ -100,21 +92,14 @@ namespace HeadlessEto
 
         /// <summary>
         /// Runs, on the UI thread, every queued Invoke/AsyncInvoke action (also those queued by the
-        /// actions themselves) and ticks every started UITimer whose interval has passed. The host
-        /// calls it between commands and while it waits for input. Returns the number of actions run.
+        /// actions themselves). The host calls it between commands and while it waits for input.
+        /// Returns the number of actions run.
         /// </summary>
         public int Pump()
         {
             if (!IsUIThread)
                 throw new InvalidOperationException(WrongThreadMessage);
             int count = 0;
-            HandlerProxy[] timers;
-            lock (_timers) timers = _timers.ToArray();
-            foreach (HandlerProxy timer in timers)
-            {
-                try { timer.TickIfDue(); }
-                catch (Exception ex) { UnhandledException?.Invoke(ex); }
-            }
             // A cap keeps an action that re-queues itself from starving the caller.
             while (count < 10000 && _queue.TryDequeue(out Action action))
             {
@@ -123,32 +108,6 @@ namespace HeadlessEto
                 catch (Exception ex) { UnhandledException?.Invoke(ex is TargetInvocationException { InnerException: { } inner } ? inner : ex); }
             }
             return count;
-        }
-
-        internal void StartTimer(HandlerProxy timer) { lock (_timers) if (!_timers.Contains(timer)) _timers.Add(timer); }
-        internal void StopTimer(HandlerProxy timer) { lock (_timers) _timers.Remove(timer); }
-
-        /// <summary>One 1920 × 1080 screen at scale 1.</summary>
-        internal Screen PrimaryScreen
-        {
-            get
-            {
-                if (_screen == null)
-                {
-                    var handler = (Screen.IHandler)HandlerProxy.Create(typeof(Screen.IHandler), this);
-                    var bounds = new Eto.Drawing.RectangleF(0, 0, 1920, 1080);
-                    var bag = (HandlerProxy)(object)handler;
-                    bag.Preset("Bounds", bounds);
-                    bag.Preset("WorkingArea", new Eto.Drawing.RectangleF(0, 0, 1920, 1040));
-                    bag.Preset("Scale", 1f);
-                    bag.Preset("RealScale", 1f);
-                    bag.Preset("BitsPerPixel", 32);
-                    bag.Preset("IsPrimary", true);
-                    _screen = (Screen)Activator.CreateInstance(typeof(Screen),
-                        BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, new object[] { handler }, null);
-                }
-                return _screen;
-            }
         }
     }
 }

@@ -46,8 +46,6 @@ namespace Rhino.UI
             panel.AttachNative();
         }
 
-        public static void OpenPanel(Type panelType) => OpenPanel(panelType, true);
-
         public static bool IsPanelVisible(Type panelType)
         {
             lock (s_open)
