@@ -99,19 +99,6 @@ internal static class PanelHarness
 
     public static void Run(Action work) => Run(() => { work(); return 0; });
 
-    /// <summary>Keeps the UI pumped (timers; work queued from serial threads) until
-    /// <paramref name="condition"/>, checked on the UI thread, holds; false on timeout.</summary>
-    public static bool WaitUntil(Func<bool> condition, int timeoutMs = 5000)
-    {
-        DateTime until = DateTime.UtcNow.AddMilliseconds(timeoutMs);
-        while (!Run(condition))
-        {
-            if (DateTime.UtcNow > until) return false;
-            Thread.Sleep(20);
-        }
-        return true;
-    }
-
     /// <summary>Clicks each caption in turn (UiTree.FindClickable); fails when one is not reachable.</summary>
     public static void Click(params string[] captions) => Run(() =>
     {

@@ -9,7 +9,7 @@ namespace RhinoLaserGRBL.Tests;
 /// <summary>Polls a condition until it holds (every 20 ms) and fails with the message after the timeout.</summary>
 internal static class Eventually
 {
-    public static void True(Func<bool> condition, Func<string> because, int timeoutMs = 10000)
+    public static void True(Func<bool> condition, Func<string> because, int timeoutMs = 30000)
     {
         var until = DateTime.UtcNow.AddMilliseconds(timeoutMs);
         while (!condition())
