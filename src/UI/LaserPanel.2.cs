@@ -118,6 +118,8 @@ namespace RhinoLaserGRBL.UI
             try
             {
                 _controllerDetails.Text = "Controller: probing...";
+                // The identity is reset first, so probing the same controller again reports it afresh.
+                ControllerDetector.Reset();
                 // This only starts the handshake and does not wait for it. Results arrive later
                 // through UpdateControllerDetails, so the text here says "probing" rather than a
                 // result.

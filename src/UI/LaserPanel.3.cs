@@ -162,6 +162,9 @@ public sealed partial class LaserPanel : Panel
         // The panel subscribes to plugin-wide objects that outlive it, so these handlers keep the
         // panel referenced.
         ControllerDetector.IdentityChanged += OnControllerIdentityChanged;
+        // A controller identified before the panel opened (GRBLConnect) is taken over at once.
+        if (ControllerDetector.Identity is { IsRecognized: true } knownIdentity)
+            OnControllerIdentityChanged(knownIdentity);
 
         var header = new DynamicLayout { Spacing = new Size(4,4) };
         header.AddRow(new Label {

@@ -317,8 +317,8 @@ namespace RhinoLaserGRBL.UI;
         {
             // Both rule views are rebuilt from Settings.ColorRules, so row order always matches
             // the list index that LoadProcessEditor uses.
-            _jobRules.RemoveAll();
-            _colorEditor.RemoveAll();
+            _jobRules.Clear();
+            _colorEditor.Clear();
             foreach (var r in Settings.ColorRules)
             {
                 var swatch = new Label { Text = "■", TextColor = Eto.Drawing.Color.FromArgb(r.R, r.G, r.B), Font = new Eto.Drawing.Font(SystemFont.Default, 15) };
@@ -357,6 +357,8 @@ namespace RhinoLaserGRBL.UI;
                 editor.Items.Add(new Label { Text = "×", VerticalAlignment = VerticalAlignment.Top }); editor.Items.Add(passes);
                 _colorEditor.AddRow(editor);
             }
+            _jobRules.Create();
+            _colorEditor.Create();
             RefreshProcessRuleNames();
         }
 

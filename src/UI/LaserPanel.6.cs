@@ -83,12 +83,13 @@ namespace RhinoLaserGRBL.UI
 
         private void RefreshJobRuleTextOnly()
         {
-            _jobRules.RemoveAll();
+            _jobRules.Clear();
             foreach (var rule in Settings.ColorRules)
             {
                 var swatch = new Label { Text = "■", TextColor = Color.FromArgb(rule.R, rule.G, rule.B, 255), Font = new Font(SystemFont.Default, 15f) };
                 _jobRules.AddRow(swatch, new Label { Text = rule.Name }, new Label { Text = ModeLabel(rule.Mode) }, new Label { Text = rule.FeedMmMin.ToString("0") + " mm/min" }, new Label { Text = rule.PowerPercent.ToString("0") + "%" }, new Label { Text = rule.Passes + "×" });
             }
+            _jobRules.Create();
         }
 
         private void PollGrblStatus(object state)
@@ -338,6 +339,7 @@ namespace RhinoLaserGRBL.UI
                         _referenceState = MachineReferenceState.Ready;
                         _rearmPending = false;
                         _rearmUnlockSent = false;
+                        progressText = "READY";
                         Diagnostics.AppLog.Info("Manual origin established at X0 Y0; machine READY.");
                     }
                     catch (Exception ex)
@@ -425,6 +427,7 @@ namespace RhinoLaserGRBL.UI
                         // Tags the job's objects DONE so the next document scan skips them.
                         MarkPendingObjectsDone();
                         _jobInfo.Text = "COMPLETE • HOME";
+                        _progressState.Text = _jobInfo.Text;
                         _progress.Value = 100;
                     }
                     else

@@ -157,6 +157,26 @@ public class GrblDeviceTests : IClassFixture<LaserDevice>
     }
 
     [Fact]
+    public void APanelOpenedAfterGrblConnectShowsTheControllerAlreadyIdentified()
+    {
+        _device.Disconnect(); // the host program opens the port itself
+        string home = Directory.CreateTempSubdirectory("RhinoLaserGRBL.Host.").FullName;
+        string host = Path.Combine(AppContext.BaseDirectory.Replace(Path.Combine("tests", "RhinoLaserGRBL.Tests"), Path.Combine("stubs", "RhinoHost")), "RhinoHost.dll");
+        var start = new System.Diagnostics.ProcessStartInfo("dotnet", $"\"{host}\"") { RedirectStandardInput = true, RedirectStandardOutput = true };
+        start.Environment["XDG_CONFIG_HOME"] = home;
+        using var process = System.Diagnostics.Process.Start(start);
+        Task<string> output = process.StandardOutput.ReadToEndAsync();
+
+        process.StandardInput.WriteLine("GRBLConnect\n" + LaserDevice.Port);
+        string log = Path.Combine(home, "RhinoLaserGRBL", "Logs", DateTime.Now.ToString("yyyy-MM-dd") + ".log");
+        Eventually.True(() => File.Exists(log) && File.ReadAllText(log).Contains("Controller identification complete"), () => "the host did not identify the controller");
+        process.StandardInput.WriteLine("_Wait 1000\nRhinoLaserPanel\n_Show\n_Exit"); // opened once the identity has settled
+
+        Assert.True(process.WaitForExit(30000), "the host did not exit");
+        Assert.Contains("label \"Controller: GRBL 1.1 1.1h.20190825 • RX 128 • planner 15\"", output.Result);
+    }
+
+    [Fact]
     public void ConnectOpensThePreferredPortAndIdentifiesTheControllerAndDisconnectGoesOffline()
     {
         _device.Disconnect();
@@ -198,6 +218,7 @@ public class GrblDeviceTests : IClassFixture<LaserDevice>
 
         LaserDevice.WaitPage("Controller identification handshake started.");
         _device.Expect(mark, "> $I", "< [VER:1.1h.20190825:]", "< [OPT:V,15,128]", "< ok");
+        LaserDevice.WaitPage("label \"GRBL 1.1 1.1h.20190825 • RX 128 • planner 15 ⏎ Protocol: GRBL-compatible");
         Assert.Equal(15, LaserDevice.Identity.Capabilities.PlannerBufferBlocks);
     }
 
@@ -213,7 +234,7 @@ public class GrblDeviceTests : IClassFixture<LaserDevice>
 
         Assert.Contains("This point will become X0 Y0.", asked);
         _device.Expect(mark, "> Ctrl-X  [soft reset / abort]", "< Grbl 1.1h ['$' for help]", "> G10 L20 P1 X0 Y0");
-        LaserDevice.WaitPage("● READY  LASER: " + LaserDevice.Port, "label \"X 0.0  Y 0.0\"", "READY for manual movement.");
+        LaserDevice.WaitPage("● READY  LASER: " + LaserDevice.Port, "label \"X 0.0  Y 0.0\"", "READY for manual movement.", "label \"READY\"\n  progress");
         Assert.Equal(machineX, _device.Last.MachineX, 3);
     }
 
@@ -355,6 +376,7 @@ public class GrblDeviceTests : IClassFixture<LaserDevice>
         ObjectAttributes done = doc.Objects.FindId(curve).Attributes;
         Assert.Equal((Color.FromArgb(185, 185, 185).ToArgb(), "255,0,0"), (done.ObjectColor.ToArgb(), done.GetUserString("RhinoLaserGRBL.ProcessRGB")));
         WaitJobInfo("COMPLETE • HOME");
+        Assert.Contains("label \"COMPLETE • HOME\"\n  progress 100/100", Ui.Show()); // the progress line too
 
         Assert.Contains("Restore 1 completed curves to PENDING?", Ui.ClickTranscript(new[] { "COLORS", "RESET CUT STATE" }, "y"));
 

@@ -51,6 +51,16 @@ public class ToolsPanelTests
 
         Assert.Equal(before, (cut.FeedMmMin, cut.PowerPercent, cut.Passes, cut.FillIntervalMm));
         Assert.Contains("Applied New material to CUT.", Ui.Show());
+        // Both rule views are rebuilt: one editor row a rule, and the JOB page follows a later edit.
+        Ui.Click("COLORS");
+        Assert.Equal(Ui.Settings.ColorRules.Count, Ui.Show().Split('\n').Count(line => line.Contains("label \"F\"")));
+        Ui.Set($"F {before.FeedMmMin + 150}");
+        Ui.Click("JOB");
+        Assert.Equal(Ui.Settings.ColorRules.Select(r => $"label \"{r.FeedMmMin:0} mm/min\""),
+            Ui.Show().Split('\n').Select(line => line.Trim()).Where(line => line.EndsWith("mm/min\"")));
+        Assert.Equal(before.FeedMmMin + 150, cut.FeedMmMin);
+        Ui.Click("COLORS");
+        Ui.Set($"F {before.FeedMmMin}");
     }
 
     [Fact]

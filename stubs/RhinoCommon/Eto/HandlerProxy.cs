@@ -91,6 +91,11 @@ namespace HeadlessEto
             }
             if (Is<NumericStepper.IHandler>() && name == "Value")
                 return StepperValue();
+            // Containers: load events reach the children, as every real platform's containers do.
+            if (name == "RecurseToChildren")
+                return true;
+            if (name == "VisualControls")
+                return (Widget as Eto.Forms.Container)?.Controls ?? Enumerable.Empty<Control>();
             if (Is<OpenFileDialog.IHandler>() && name == "Filenames")
                 return Get("FileName", typeof(string)) is string f && f.Length > 0 ? new[] { f } : Array.Empty<string>();
             lock (_bag)

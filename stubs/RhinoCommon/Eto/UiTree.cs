@@ -36,7 +36,8 @@ namespace HeadlessEto
         }
 
         /// <summary>Every control under the roots in tree order (Container.Controls: panel content,
-        /// layout rows and cells, tab pages, scrollable content), roots in SearchOrder.</summary>
+        /// layout rows and cells, tab pages, scrollable content; a DynamicLayout's created table),
+        /// roots in SearchOrder.</summary>
         public static List<Node> Walk() => SearchOrder().SelectMany(r => Walk(r)).ToList();
 
         public static IEnumerable<Node> Walk(Control root)
@@ -63,10 +64,15 @@ namespace HeadlessEto
             }
             else if (c is Container container)
             {
-                foreach (Control child in container.Controls.Where(x => x != null))
+                foreach (Control child in Children(container))
                     Visit(child, depth + 1, unreachable, null, into);
             }
         }
+
+        // What a container shows: a DynamicLayout shows the table its Create() built (its Content),
+        // not the rows added since; other containers their controls.
+        private static IEnumerable<Control> Children(Container container) =>
+            (container is DynamicLayout dynamic ? new Control[] { dynamic.Content } : container.Controls).Where(x => x != null);
 
         // ------------------------------------------------------------------ find and click
 
@@ -293,7 +299,7 @@ namespace HeadlessEto
                     return;
                 case Container container when c is not Panel || c.GetType().Namespace == "Eto.Forms":
                     // layouts (DynamicLayout, StackLayout, TableLayout, Scrollable, Panel) only group
-                    foreach (Control child in container.Controls.Where(x => x != null))
+                    foreach (Control child in Children(container))
                         Show(child, depth, sb);
                     return;
                 case Panel panel:
