@@ -25,7 +25,8 @@ namespace RhinoHost
             "  _SelAll | _SelNone        select all objects | none\n" +
             "  _Click <caption>          click a button, tab or check box of the open panel or a window\n" +
             "  _Set <label> <value>      set the editor after that label (text, number, item, true/false)\n" +
-            "  _Show                     the open panel and windows as text\n" +
+            "  _Set #<n> <value>         set the editor that _Show numbers #n (r,g,b for a colour)\n" +
+            "  _Show                     the open panel and windows as text, each editor numbered #n\n" +
             "  _List                     the document's objects\n" +
             "  _Wait <ms>                keep the UI running for a while (timers, serial replies)\n" +
             "  _Exit                     shut the plug-in down and exit (also at end of input)";

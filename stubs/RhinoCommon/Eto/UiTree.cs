@@ -186,11 +186,19 @@ namespace HeadlessEto
         /// in tree order within the same panel or window — or a check box with that text, or a text
         /// box showing that placeholder (its only label, as for the raw GRBL command box). The label
         /// may be quoted; otherwise the longest leading words that name a label are the label. The
-        /// first reachable label wins (SearchOrder).
+        /// first reachable label wins (SearchOrder). "#n <value>" sets the editor that Show numbers n.
         /// </summary>
         public static string Set(string labelAndValue)
         {
             string text = (labelAndValue ?? "").Trim();
+            if (text.StartsWith('#') && int.TryParse(text.Substring(1).Split(' ')[0], out int number))
+            {
+                var editors = new List<Control>();
+                Show(editors);
+                if (number < 1 || number > editors.Count) return $"not set: _Show numbers no editor #{number}";
+                if (!editors[number - 1].Enabled) return $"not set: editor #{number} is disabled";
+                return $"#{number} = {Apply(editors[number - 1], text.Substring(text.IndexOf(' ') is int space and > 0 ? space + 1 : text.Length))}";
+            }
             List<Node> nodes = Walk();
             var tries = new List<(string label, string value)>();
             if (text.StartsWith('"') && text.IndexOf('"', 1) is int close and > 0)
@@ -269,16 +277,20 @@ namespace HeadlessEto
         // ------------------------------------------------------------------ show
 
         /// <summary>What a person sees: every open panel and window as an indented tree, in tree
-        /// order, leaving out hidden controls and the pages of tabs that are not selected.</summary>
-        public static string Show()
+        /// order, leaving out hidden controls and the pages of tabs that are not selected; each
+        /// editor numbered "#n" for Set.</summary>
+        public static string Show() => Show(new List<Control>());
+
+        // Also numbers each editor shown, "#n", in the order shown; editors collects them.
+        private static string Show(List<Control> editors)
         {
             var sb = new StringBuilder();
             foreach (Control root in Roots())
-                Show(root, 0, sb);
+                Show(root, 0, sb, editors);
             return sb.ToString();
         }
 
-        private static void Show(Control c, int depth, StringBuilder sb)
+        private static void Show(Control c, int depth, StringBuilder sb, List<Control> editors)
         {
             if (!c.Visible && c is not Window)
                 return;
@@ -287,29 +299,36 @@ namespace HeadlessEto
             {
                 case Window w:
                     sb.AppendLine($"{pad}window \"{w.Title}\"");
-                    if (w.Content != null) Show(w.Content, depth + 1, sb);
+                    if (w.Content != null) Show(w.Content, depth + 1, sb, editors);
                     return;
                 case TabControl tc:
                     sb.AppendLine(pad + "tabs " + string.Join(" | ", tc.Pages.Select(p => p == tc.SelectedPage ? $"[{p.Text}]" : p.Text)) + State(tc));
-                    if (tc.SelectedPage?.Content != null) Show(tc.SelectedPage.Content, depth + 1, sb);
+                    if (tc.SelectedPage?.Content != null) Show(tc.SelectedPage.Content, depth + 1, sb, editors);
                     return;
                 case StackLayout { Orientation: Orientation.Horizontal } row when row.Controls.All(x => x is not Container):
-                    string line = string.Join("  ", row.Controls.Where(x => x.Visible).Select(Describe));
+                    string line = string.Join("  ", row.Controls.Where(x => x.Visible).Select(x => Numbered(x, editors)));
                     if (line.Length > 0) sb.AppendLine(pad + line);
                     return;
                 case Container container when c is not Panel || c.GetType().Namespace == "Eto.Forms":
                     // layouts (DynamicLayout, StackLayout, TableLayout, Scrollable, Panel) only group
                     foreach (Control child in Children(container))
-                        Show(child, depth, sb);
+                        Show(child, depth, sb, editors);
                     return;
                 case Panel panel:
                     // a panel class of its own (the plug-in's dock panel)
                     string caption = Panels.CaptionOf(panel.GetType());
                     sb.AppendLine($"{pad}panel {(caption != null ? $"\"{caption}\" " : "")}({panel.GetType().Name})");
-                    if (panel.Content != null) Show(panel.Content, depth + 1, sb);
+                    if (panel.Content != null) Show(panel.Content, depth + 1, sb, editors);
                     return;
             }
-            sb.AppendLine(pad + Describe(c));
+            sb.AppendLine(pad + Numbered(c, editors));
+        }
+
+        private static string Numbered(Control c, List<Control> editors)
+        {
+            if (!IsEditor(c)) return Describe(c);
+            editors.Add(c);
+            return $"#{editors.Count} {Describe(c)}";
         }
 
         private static string State(Control c) => c.Enabled ? "" : " (disabled)";
