@@ -64,6 +64,22 @@ public sealed class FakeController : IDisposable
 
     public void Clear() { lock (_received) _received.Clear(); }
 
+    /// <summary>Answers a marker line and waits until the connection passed it on. A reply that
+    /// arrived while the port's data handler was still reading waits, unread, for the next byte;
+    /// the marker brings it out now rather than into the next test's job.</summary>
+    public void Sync()
+    {
+        using var heard = new ManualResetEventSlim();
+        Action<string> onLine = line => { if (line == "[MSG:sync]") heard.Set(); };
+        Connection.LineReceived += onLine;
+        try
+        {
+            Reply("[MSG:sync]\r\n");
+            Assert.True(heard.Wait(5000), "the connection did not pass on the marker line");
+        }
+        finally { Connection.LineReceived -= onLine; }
+    }
+
     public void Reply(string text)
     {
         byte[] bytes = Encoding.ASCII.GetBytes(text);
@@ -88,6 +104,7 @@ public class GrblStreamerTests : IClassFixture<FakeController>
     public GrblStreamerTests(FakeController device)
     {
         _device = device;
+        device.Sync();
         device.Clear();
     }
 
@@ -217,6 +234,7 @@ public class GrblStreamerTests : IClassFixture<FakeController>
         Eventually.True(() => _device.Received.EndsWith('\u0018'), () => "no soft reset: " + _device.Received);
         Assert.False(streamer.IsRunning);
         _device.Reply("ok\r\nok\r\nALARM:3\r\n");
+        _device.Sync();
         ExpectLines(5);
         Assert.Equal((0, 0, 0), (streamer.AcceptedLines, _completed, _failed.Count));
 
