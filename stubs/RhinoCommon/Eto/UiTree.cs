@@ -191,13 +191,15 @@ namespace HeadlessEto
         public static string Set(string labelAndValue)
         {
             string text = (labelAndValue ?? "").Trim();
-            if (text.StartsWith('#') && int.TryParse(text.Substring(1).Split(' ')[0], out int number))
+            string[] numbered = text.Split(' ', 2);
+            if (numbered[0].StartsWith('#') && int.TryParse(numbered[0].Substring(1), out int number))
             {
                 var editors = new List<Control>();
                 Show(editors);
                 if (number < 1 || number > editors.Count) return $"not set: _Show numbers no editor #{number}";
-                if (!editors[number - 1].Enabled) return $"not set: editor #{number} is disabled";
-                return $"#{number} = {Apply(editors[number - 1], text.Substring(text.IndexOf(' ') is int space and > 0 ? space + 1 : text.Length))}";
+                Node node = Walk().First(n => n.Control == editors[number - 1]);
+                if (!node.Reachable) return $"not set: editor #{number} is {node.Unreachable}";
+                return $"#{number} = {Apply(node.Control, numbered.Length > 1 ? numbered[1] : "")}";
             }
             List<Node> nodes = Walk();
             var tries = new List<(string label, string value)>();
