@@ -129,7 +129,7 @@ namespace RhinoLaserGRBL.Controllers
                 {
                     // Keep the best-known family in memory after greetings/identity responses,
                     // even if a later status line cannot improve the specificity.
-                    if (changed || !_lastRecognized.IsRecognized || Specificity(_identity.Family) >= Specificity(_lastRecognized.Family))
+                    if (!_lastRecognized.IsRecognized || Specificity(_identity.Family) >= Specificity(_lastRecognized.Family))
                         _lastRecognized = Clone(_identity);
                 }
             }

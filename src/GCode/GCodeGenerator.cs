@@ -99,6 +99,10 @@ namespace RhinoLaserGRBL.GCode
                         // never spans rules and every group starts near 0,0.
                         preparedPaths = OptimizeVectorPathOrder(preparedPaths, new Point3d(0, 0, 0));
                     }
+                    // Lead-in and lead-out moves are burned too, so they belong in the bounds and
+                    // the frame. They are taken after ordering, which may reverse an open path.
+                    if (rule.Mode != LaserProcessMode.Fill)
+                        foreach (VectorPath vectorPath in preparedPaths) AddLeadPoints(ref bounds, vectorPath.Points, rule.LeadInMm, rule.LeadOutMm);
                     // Power is clamped to 0–100 % and scaled to the controller maximum. At 37.5 %
                     // with maxS 1000 it gives S375 (round half to even: 37.5 % of 1 becomes 0).
                     int power = (int)Math.Round(Math.Max(0.0, Math.Min(100.0, rule.PowerPercent)) / 100.0 * maxS);
@@ -278,6 +282,18 @@ namespace RhinoLaserGRBL.GCode
                 }
             }
             lines.Add("M5");
+        }
+
+        /// <summary>
+        /// Adds the points where AddVectorPath starts its lead-in and ends its lead-out.
+        /// </summary>
+        private static void AddLeadPoints(ref BoundingBox bounds, List<Point3d> pts, double leadIn, double leadOut)
+        {
+            Vector3d direction = pts[1] - pts[0];
+            if (!direction.Unitize()) direction = Vector3d.XAxis;
+            if (leadIn > 0.001) bounds.Union(pts[0] - direction * leadIn);
+            Vector3d outDirection = pts[pts.Count - 1] - pts[pts.Count - 2];
+            if (leadOut > 0.001 && outDirection.Unitize()) bounds.Union(pts[pts.Count - 1] + outDirection * leadOut);
         }
 
         private static Curve PrepareVectorCurve(Curve source, ColorProcessRule rule, double tolerance)

@@ -473,7 +473,10 @@ namespace RhinoLaserGRBL.GCode
                     _pumpThread.Join(500);
             }
             catch { }
-            _pumpSignal.Dispose();
+            // A pump thread still running (Dispose called from a Failed handler on it, or a slow
+            // write past the join) waits on the signal once more before it sees the flag, so the
+            // signal is disposed only once that thread has ended.
+            if (!_pumpThread.IsAlive) _pumpSignal.Dispose();
         }
     }
 

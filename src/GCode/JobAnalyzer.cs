@@ -58,6 +58,9 @@ namespace RhinoLaserGRBL.GCode
             double feed = 1200;
             double power = 0;
             bool beamOn = false;
+            // The motion mode of the last G0 or G1 line, which later lines with only coordinates
+            // repeat; null until one is seen.
+            bool? modalRapid = null;
 
             foreach (string raw in lines ?? Array.Empty<string>())
             {
@@ -108,6 +111,12 @@ namespace RhinoLaserGRBL.GCode
                     || StartsWithCode(upper, "G00");
                 bool linear = StartsWithCode(upper, "G1")
                     || StartsWithCode(upper, "G01");
+                if (rapid || linear) modalRapid = rapid;
+                else if (modalRapid.HasValue && (upper[0] == 'X' || upper[0] == 'Y'))
+                {
+                    rapid = modalRapid.Value;
+                    linear = !rapid;
+                }
                 // Non-motion lines still update feed and power, but not the position.
                 if (!rapid && !linear) continue;
 
@@ -143,7 +152,7 @@ namespace RhinoLaserGRBL.GCode
         /// True only when the line starts with code and the next character is not a digit. "G1 X5"
         /// matches G1, but "G10" does not.
         /// </summary>
-        private static bool StartsWithCode(string upper, string code)
+        internal static bool StartsWithCode(string upper, string code)
         {
             return upper.StartsWith(code, StringComparison.Ordinal)
                 && (upper.Length == code.Length || !char.IsDigit(upper[code.Length]));

@@ -24,8 +24,8 @@ internal static class LaserGeometryExtractor
             return result;
         }
 
-        // Both overloads are tried and their results are appended, so the same outline can appear
-        // twice.
+        // A hatch gives its outer boundaries for true and its inner ones (holes) for false, so both
+        // results are appended.
         TryMethod(obj.Geometry, "Get3dCurves", new object[] { true }, result);
         TryMethod(obj.Geometry, "Get3dCurves", new object[] { false }, result);
 

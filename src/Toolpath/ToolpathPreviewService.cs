@@ -63,6 +63,7 @@ internal static class ToolpathPreviewService
         double y = 0;
         double power = 0;
         bool laserArmed = false;
+        bool? modalTravel = null;
         int curves = 0;
 
         foreach (string rawLine in lines ?? Array.Empty<string>())
@@ -102,10 +103,20 @@ internal static class ToolpathPreviewService
                 }
             }
 
-            // Only lines that start with G0/G00 or G1/G01 are drawn; a modal line carrying only
-            // coordinates is skipped, and its coordinates are not tracked.
-            bool travel = (normalized.StartsWith("G0", StringComparison.Ordinal) && !normalized.StartsWith("G01", StringComparison.Ordinal)) || normalized.StartsWith("G00", StringComparison.Ordinal);
-            bool feed = normalized.StartsWith("G1", StringComparison.Ordinal) || normalized.StartsWith("G01", StringComparison.Ordinal);
+            // Only lines that start with G0/G00 or G1/G01 are drawn (not G02, G03 or G10); a modal
+            // line carrying only coordinates repeats the last of these.
+            bool travel = GCode.JobAnalyzer.StartsWithCode(normalized, "G0") || GCode.JobAnalyzer.StartsWithCode(normalized, "G00");
+            bool feed = GCode.JobAnalyzer.StartsWithCode(normalized, "G1") || GCode.JobAnalyzer.StartsWithCode(normalized, "G01");
+            if (travel || feed)
+            {
+                modalTravel = travel;
+            }
+            else if (modalTravel.HasValue && (normalized[0] == 'X' || normalized[0] == 'Y'))
+            {
+                travel = modalTravel.Value;
+                feed = !travel;
+            }
+
             if (!travel && !feed)
             {
                 continue;

@@ -445,6 +445,8 @@ namespace RhinoLaserGRBL.UI
             var ok = new Button { Text = "SAVE PROFILE" };
             var no = new Button { Text = "CANCEL" };
             ok.Click += delegate {
+                // As with the profile drop-down, the machine does not change under a running job.
+                if (_streamer.IsRunning) { MessageBox.Show("Stop the current job before changing machine profile.", "Machine Profile", MessageBoxType.Information); return; }
                 Settings.MachineName = (name.Text ?? string.Empty).Trim();
                 // The port is kept untrimmed, unlike the name.
                 Settings.PreferredPort = port.Text;
@@ -459,13 +461,13 @@ namespace RhinoLaserGRBL.UI
                 Settings.Save();
                 // The profile is captured after the save, so it reflects the wizard values. Travel
                 // feed is not in the wizard and keeps its current value. A matching name updates
-                // that profile and never adds a duplicate. The msg from Update or Add is not
-                // shown.
+                // that profile and never adds a duplicate. A refused profile shows the store's
+                // message.
                 var profile = CaptureCurrentMachineProfile(Settings.MachineName);
                 int existing = _machineProfiles.FindIndexByName(profile.Name);
                 string msg;
-                if (existing >= 0) _machineProfiles.Update(existing, profile, out msg);
-                else _machineProfiles.Add(profile, out msg);
+                if (!(existing >= 0 ? _machineProfiles.Update(existing, profile, out msg) : _machineProfiles.Add(profile, out msg)))
+                    MessageBox.Show(msg, "Machine Profile", MessageBoxButtons.OK, MessageBoxType.Warning);
                 RefreshMachineProfileDrop(_machineProfiles.FindIndexByName(profile.Name));
                 RefreshWorkspaceFromSettings(true);
                 dlg.Close();

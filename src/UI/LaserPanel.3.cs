@@ -41,9 +41,9 @@ public sealed partial class LaserPanel : Panel
         // percent > 0 guard above prevents division by zero.
         var remainingSeconds = Math.Max(0, elapsed.TotalSeconds*(100-percent)/percent);
         var remaining = TimeSpan.FromSeconds(remainingSeconds);
-        // The m\:ss format shows only minutes and seconds of the TimeSpan, so spans of an hour or
-        // more wrap around in the display.
-        return $" • {elapsed:m\\:ss} elapsed • ~{remaining:m\\:ss} left";
+        // Spans of an hour or more gain an hour field, so 3725 s shows as 1:02:05.
+        string Clock(TimeSpan t) => t.TotalHours >= 1 ? (int)t.TotalHours + t.ToString("\\:mm\\:ss") : t.ToString("m\\:ss");
+        return $" • {Clock(elapsed)} elapsed • ~{Clock(remaining)} left";
     }
 
     public static Guid PanelId => typeof(LaserPanel).GUID;

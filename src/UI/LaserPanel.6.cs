@@ -365,10 +365,14 @@ namespace RhinoLaserGRBL.UI
                 s.WorkX,
                 s.WorkY,
                 _headOverlayVisible && _originSet && _referenceState == MachineReferenceState.Ready);
+            // The redraw belongs to the UI thread as well.
             if (headChanged)
             {
-                try { Rhino.RhinoDoc.ActiveDoc?.Views.Redraw(); }
-                catch { }
+                Application.Instance.AsyncInvoke(() =>
+                {
+                    try { Rhino.RhinoDoc.ActiveDoc?.Views.Redraw(); }
+                    catch { }
+                });
             }
 
             // Status callbacks arrive off the UI thread, so all control updates are marshalled

@@ -564,6 +564,12 @@ namespace RhinoLaserGRBL.UI
             catch (Exception ex)
             {
                 AppLog.Error("Emergency stop failed.", ex);
+                // The controller may not have been reset, so its position is not trusted either and
+                // the user is told to stop the machine by hand.
+                InvalidateReference("Emergency stop failed");
+                _progressState.Text = "E-STOP FAILED • REFERENCE REQUIRED";
+                MessageBox.Show("Emergency stop failed: " + ex.Message + "\n\nSwitch the laser off at the machine.", "E-STOP",
+                    MessageBoxButtons.OK, MessageBoxType.Error, MessageBoxDefaultButton.Default);
             }
         }
 

@@ -247,8 +247,10 @@ public sealed partial class LaserPanel : Panel
         {
             Connection.SendLine(line);
         }
-        catch
+        catch (Exception ex)
         {
+            AppLog.Error("Jog failed.", ex);
+            MessageBox.Show("Jog failed: " + ex.Message, "Move", MessageBoxType.Error);
         }
     }
 
@@ -269,8 +271,10 @@ public sealed partial class LaserPanel : Panel
             // power zero sent first.
             Connection.SendLine(FormattableString.Invariant($"G1 X0 Y0 F{Settings.TravelFeedMmMin:0.###}"));
         }
-        catch
+        catch (Exception ex)
         {
+            AppLog.Error("Return to X0 Y0 failed.", ex);
+            MessageBox.Show("Return to X0 Y0 failed: " + ex.Message, "Home", MessageBoxType.Error);
         }
     }
 

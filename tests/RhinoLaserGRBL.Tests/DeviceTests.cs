@@ -340,6 +340,14 @@ public class GrblDeviceTests : IClassFixture<LaserDevice>
         }
         finally { Ui.Set("Step mm 10", "Feed 1000"); }
         _device.Ready();
+
+        // The link drops as the reset goes out: the origin is dropped all the same and the user is told.
+        Action<string> drop = command => { if (command.StartsWith("Ctrl-X")) LaserDevice.Connection.Disconnect(); };
+        LaserDevice.Connection.CommandSent += drop;
+        try { Assert.Contains("Emergency stop failed: GRBL is not connected.", Ui.ClickTranscript(new[] { "E-STOP" })); }
+        finally { LaserDevice.Connection.CommandSent -= drop; }
+        LaserDevice.WaitPage("label \"E-STOP FAILED • REFERENCE REQUIRED\"", "button [⌗  FRAME] (disabled)");
+        _device.Ready();
     }
 
     [Fact]

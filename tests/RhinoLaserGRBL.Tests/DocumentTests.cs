@@ -28,6 +28,11 @@ public class DocumentTests
 
         Assert.Equal(5, ToolpathPreviewService.Clear(doc));
         Assert.Equal(user, Assert.Single(doc.Objects).Id);
+
+        // Coordinates alone repeat the last G1; an arc (not drawn) and G10 (no move) add nothing.
+        Assert.Equal(2, ToolpathPreviewService.Draw(doc, new[] { "M4 S500", "G1 X10 Y0 F600", "Y10", "G2 X20 Y10 I5 J0", "G10 L20 P1 X99 Y99" }));
+        Assert.All(doc.Objects.Where(o => o.Id != user), o => Assert.Equal("LASER_PREVIEW_BURN", o.Attributes.Name));
+        Assert.Equal(new Point3d(10, 10, 0), ((Curve)doc.Objects.Last().Geometry).PointAtEnd);
     }
 
     [Fact]

@@ -112,11 +112,15 @@ public sealed class GCodeTests : IDisposable
         ColorProcessRule rule = Rule();
         rule.LeadInMm = 2;
         rule.LeadOutMm = 3;
-        List<string> lines = Run(Item(rule, 10, 10, 20, 10)).Lines;
+        LaserJob job = Run(Item(rule, 10, 10, 20, 10));
+        List<string> lines = job.Lines;
 
         int start = lines.IndexOf("G0 X8 Y10");
         Assert.True(start > 0, string.Join("\n", lines));
         Assert.Equal(new[] { "G0 X8 Y10", "M4 S500", "G1 X10 Y10 F1000", "G1 X20 Y10 F1000", "G1 X23 Y10", "M5" }, lines.Skip(start).Take(6));
+        // The burned lead moves lie inside the bounds and the frame.
+        Assert.Equal((8.0, 23.0), (job.Bounds.Min.X, job.Bounds.Max.X));
+        Assert.Equal(new[] { "G0 X8 Y10", "G0 X23 Y10" }, job.FrameLines.Skip(4).Take(2));
     }
 
     [Fact]
@@ -304,6 +308,10 @@ public sealed class GCodeTests : IDisposable
         Assert.Equal(2 + 60.0 * 40 / 6000 + 4 * 0.003, a.EstimatedSeconds, 6);
         Assert.Equal(500, a.MaxPowerS);
         Assert.Contains("20.0 mm laser • 40.0 mm travel • ~0:02", a.Summary);
+
+        // A line with only coordinates moves in the mode of the last G0 or G1.
+        JobAnalysis modal = JobAnalyzer.Analyze(new[] { "G0 X10 Y0", "X20", "M4 S500", "G1 X20 Y10 F600", "Y20" }, 6000);
+        Assert.Equal((4, 20.0, 20.0), (modal.MotionCount, modal.LaserDistanceMm, modal.RapidDistanceMm));
     }
 
     [Fact]

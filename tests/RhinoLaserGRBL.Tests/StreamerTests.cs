@@ -246,6 +246,21 @@ public class GrblStreamerTests : IClassFixture<FakeController>
     }
 
     [Fact]
+    public void AStreamerDisposedByItsFailedHandlerWhenTheLinkDropsEndsItsPumpQuietly()
+    {
+        using var link = new FakeController(); // a link of its own, dropped on the first write
+        var streamer = new GrblStreamer(link.Connection);
+        using var failed = new ManualResetEventSlim();
+        streamer.Failed += _ => { streamer.Dispose(); failed.Set(); };
+        link.Connection.CommandSent += _ => link.Connection.Disconnect();
+
+        streamer.Start(Job(1));
+
+        Assert.True(failed.Wait(5000), "the dropped link did not fail the job");
+        Thread.Sleep(200); // a pump thread waiting on a disposed signal would end the test process here
+    }
+
+    [Fact]
     public void LinesEndAtCrOrLfAcrossChunksBlankLinesAreDroppedAndReportsAreParsed()
     {
         var lines = new List<string>();
