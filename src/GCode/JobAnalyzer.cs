@@ -106,19 +106,10 @@ namespace RhinoLaserGRBL.GCode
                 analysis.MaxPowerS = Math.Max(analysis.MaxPowerS, power);
                 analysis.MaxFeedMmMin = Math.Max(analysis.MaxFeedMmMin, feed);
 
-                // G0 and G00 count as rapid. The digit check keeps G01 out of the G0 test.
-                bool rapid = StartsWithCode(upper, "G0")
-                    || StartsWithCode(upper, "G00");
-                bool linear = StartsWithCode(upper, "G1")
-                    || StartsWithCode(upper, "G01");
-                if (rapid || linear) modalRapid = rapid;
-                else if (modalRapid.HasValue && (upper[0] == 'X' || upper[0] == 'Y'))
-                {
-                    rapid = modalRapid.Value;
-                    linear = !rapid;
-                }
+                bool? motion = MotionIsRapid(upper, ref modalRapid);
                 // Non-motion lines still update feed and power, but not the position.
-                if (!rapid && !linear) continue;
+                if (motion == null) continue;
+                bool rapid = motion.Value;
 
                 double dx = nextX - x;
                 double dy = nextY - y;
@@ -149,10 +140,22 @@ namespace RhinoLaserGRBL.GCode
         }
 
         /// <summary>
+        /// True for a rapid move, false for a feed move and null for a line that does not move. G0
+        /// and G00 count as rapid, G1 and G01 as feed, and each sets the mode that a later line
+        /// carrying only coordinates repeats. The digit check keeps G01, G02 and G10 out.
+        /// </summary>
+        internal static bool? MotionIsRapid(string upper, ref bool? modalRapid)
+        {
+            if (StartsWithCode(upper, "G0") || StartsWithCode(upper, "G00")) return modalRapid = true;
+            if (StartsWithCode(upper, "G1") || StartsWithCode(upper, "G01")) return modalRapid = false;
+            return upper[0] == 'X' || upper[0] == 'Y' ? modalRapid : null;
+        }
+
+        /// <summary>
         /// True only when the line starts with code and the next character is not a digit. "G1 X5"
         /// matches G1, but "G10" does not.
         /// </summary>
-        internal static bool StartsWithCode(string upper, string code)
+        private static bool StartsWithCode(string upper, string code)
         {
             return upper.StartsWith(code, StringComparison.Ordinal)
                 && (upper.Length == code.Length || !char.IsDigit(upper[code.Length]));

@@ -103,24 +103,15 @@ internal static class ToolpathPreviewService
                 }
             }
 
-            // Only lines that start with G0/G00 or G1/G01 are drawn (not G02, G03 or G10); a modal
-            // line carrying only coordinates repeats the last of these.
-            bool travel = GCode.JobAnalyzer.StartsWithCode(normalized, "G0") || GCode.JobAnalyzer.StartsWithCode(normalized, "G00");
-            bool feed = GCode.JobAnalyzer.StartsWithCode(normalized, "G1") || GCode.JobAnalyzer.StartsWithCode(normalized, "G01");
-            if (travel || feed)
-            {
-                modalTravel = travel;
-            }
-            else if (modalTravel.HasValue && (normalized[0] == 'X' || normalized[0] == 'Y'))
-            {
-                travel = modalTravel.Value;
-                feed = !travel;
-            }
-
-            if (!travel && !feed)
+            // Only G0/G00 and G1/G01 moves are drawn (not G02, G03 or G10); a modal line carrying
+            // only coordinates repeats the last of these.
+            bool? motion = GCode.JobAnalyzer.MotionIsRapid(normalized, ref modalTravel);
+            if (motion == null)
             {
                 continue;
             }
+
+            bool feed = motion == false;
 
             double nextX = x;
             double nextY = y;

@@ -365,20 +365,16 @@ namespace RhinoLaserGRBL.UI
                 s.WorkX,
                 s.WorkY,
                 _headOverlayVisible && _originSet && _referenceState == MachineReferenceState.Ready);
-            // The redraw belongs to the UI thread as well.
-            if (headChanged)
+
+            // Status callbacks arrive off the UI thread, so all control updates, and the viewport
+            // redraw, are marshalled through AsyncInvoke.
+            Application.Instance.AsyncInvoke(() =>
             {
-                Application.Instance.AsyncInvoke(() =>
+                if (headChanged)
                 {
                     try { Rhino.RhinoDoc.ActiveDoc?.Views.Redraw(); }
                     catch { }
-                });
-            }
-
-            // Status callbacks arrive off the UI thread, so all control updates are marshalled
-            // through AsyncInvoke.
-            Application.Instance.AsyncInvoke(() =>
-            {
+                }
                 // A report still queued when DISCONNECT ran must not overwrite the OFFLINE state.
                 if (!Connection.IsConnected) return;
                 if (jobText != null) _jobInfo.Text = jobText;
