@@ -10,8 +10,6 @@ using RhinoLaserGRBL.GCode;
 using RhinoLaserGRBL.Settings;
 using Rh = Rhino;
 using Rg = Rhino.Geometry;
-using Photo = System.Drawing.Image;
-using EtoControlColor = Eto.Drawing.Color;
 
 namespace RhinoLaserGRBL.UI;
 

@@ -34,7 +34,7 @@ namespace RhinoLaserGRBL.UI
             // The selection handler is attached only after this call, so the initial fill cannot
             // trigger the "load this profile?" question.
             RefreshMachineProfileDrop(-1);
-            ((ListControl)_machineProfileDrop).SelectedIndexChanged += MachineProfileSelectionChanged;
+            _machineProfileDrop.SelectedIndexChanged += MachineProfileSelectionChanged;
             RefreshLayerBindings();
             RefreshLicenseUi();
             _optimizePath.Checked = Settings.OptimizePath;
@@ -58,7 +58,7 @@ namespace RhinoLaserGRBL.UI
                     // no longer matches the chosen mode. It is invalidated before the user is told
                     // to home or set the origin again.
                     InvalidateReference("Origin mode changed");
-                    ((TextControl)_machineInfo).Text = value
+                    _machineInfo.Text = value
                         ? "Homing profile enabled. Reconnect or use HOME MACHINE before motion."
                         : "Manual-origin profile enabled. Position the head and SET ORIGIN & READY.";
                 }
@@ -206,16 +206,16 @@ namespace RhinoLaserGRBL.UI
                     if (s.MaxActivations > 0) lines.Add("Plan seats / activations: " + s.MaxActivations);
                     if (!string.IsNullOrWhiteSpace(s.LicenseId)) lines.Add("License ID: " + s.LicenseId);
                 }
-                ((TextControl)_licenseDetails).Text = string.Join("\n", lines);
-                ((TextControl)_licenseHeader).Text = s.State == LicenseState.Trial ? "TRIAL: " + s.TrialDaysRemaining + " DAYS LEFT" :
+                _licenseDetails.Text = string.Join("\n", lines);
+                _licenseHeader.Text = s.State == LicenseState.Trial ? "TRIAL: " + s.TrialDaysRemaining + " DAYS LEFT" :
                     s.State == LicenseState.Active ? "LICENSE: " + (string.IsNullOrWhiteSpace(s.Edition) ? "ACTIVE" : s.Edition + " ACTIVE") :
                     s.State == LicenseState.Expired ? "LICENSE: EXPIRED" : s.State == LicenseState.UpdateRequired ? "LICENSE: UPDATE REQUIRED" : "LICENSE: CHECK REQUIRED";
-                ((TextControl)_licenseMachineId).Text = s.MachineId ?? string.Empty;
+                _licenseMachineId.Text = s.MachineId ?? string.Empty;
             }
             catch (Exception ex)
             {
-                ((TextControl)_licenseDetails).Text = "License check failed: " + ex.Message;
-                ((TextControl)_licenseHeader).Text = "LICENSE: CHECK FAILED";
+                _licenseDetails.Text = "License check failed: " + ex.Message;
+                _licenseHeader.Text = "LICENSE: CHECK FAILED";
             }
         }
 
@@ -340,38 +340,38 @@ namespace RhinoLaserGRBL.UI
         /// </summary>
         private void RefreshLayerBindings()
         {
-            ((ListControl)_layerDrop).Items.Clear();
-            ((ListControl)_layerProcessDrop).Items.Clear();
+            _layerDrop.Items.Clear();
+            _layerProcessDrop.Items.Clear();
             RhinoDoc doc = RhinoDoc.ActiveDoc;
             if (doc != null)
                 for (int i = 0; i < doc.Layers.Count; i++)
                     if (!string.IsNullOrWhiteSpace(doc.Layers[i].Name))
-                        ((ListControl)_layerDrop).Items.Add(doc.Layers[i].Name);
+                        _layerDrop.Items.Add(doc.Layers[i].Name);
             foreach (ColorProcessRule rule in Settings.ColorRules)
-                ((ListControl)_layerProcessDrop).Items.Add(rule.Name ?? "Process");
-            if (((ListControl)_layerDrop).Items.Count > 0)
-                ((ListControl)_layerDrop).SelectedIndex = 0;
-            if (((ListControl)_layerProcessDrop).Items.Count > 0)
-                ((ListControl)_layerProcessDrop).SelectedIndex = 0;
+                _layerProcessDrop.Items.Add(rule.Name ?? "Process");
+            if (_layerDrop.Items.Count > 0)
+                _layerDrop.SelectedIndex = 0;
+            if (_layerProcessDrop.Items.Count > 0)
+                _layerProcessDrop.SelectedIndex = 0;
         }
 
         private void BindLayerProcess(object sender, EventArgs e)
         {
-            if (((ListControl)_layerDrop).SelectedIndex < 0 || ((ListControl)_layerProcessDrop).SelectedIndex < 0) return;
-            string layerName = ((ListControl)_layerDrop).Items[((ListControl)_layerDrop).SelectedIndex].Text;
+            if (_layerDrop.SelectedIndex < 0 || _layerProcessDrop.SelectedIndex < 0) return;
+            string layerName = _layerDrop.Items[_layerDrop.SelectedIndex].Text;
             // The binding stores the rule's position in Settings.ColorRules. This assumes the
             // process list still matches ColorRules order, as filled in RefreshLayerBindings.
-            _layerProcesses.Set(layerName, ((ListControl)_layerProcessDrop).SelectedIndex);
-            ((TextControl)_materialInfo).Text = "Layer '" + layerName + "' bound to " + Settings.ColorRules[((ListControl)_layerProcessDrop).SelectedIndex].Name + ".";
+            _layerProcesses.Set(layerName, _layerProcessDrop.SelectedIndex);
+            _materialInfo.Text = "Layer '" + layerName + "' bound to " + Settings.ColorRules[_layerProcessDrop.SelectedIndex].Name + ".";
         }
 
         private void ClearLayerProcess(object sender, EventArgs e)
         {
-            if (((ListControl)_layerDrop).SelectedIndex < 0) return;
-            string layerName = ((ListControl)_layerDrop).Items[((ListControl)_layerDrop).SelectedIndex].Text;
+            if (_layerDrop.SelectedIndex < 0) return;
+            string layerName = _layerDrop.Items[_layerDrop.SelectedIndex].Text;
             // Removal is keyed by layer name, the same key that BindLayerProcess uses.
             _layerProcesses.Remove(layerName);
-            ((TextControl)_materialInfo).Text = "Layer binding cleared: " + layerName;
+            _materialInfo.Text = "Layer binding cleared: " + layerName;
         }
 
         private readonly MaterialPresetStore _materialPresets;
