@@ -17,12 +17,12 @@ namespace RhinoLaserGRBL.Commands
         /// The workspace layer is looked up by this exact full path, so renaming it leaves the old
         /// layer behind and creates a new one.
         /// </summary>
-        private const string BlessLayerName = "LASER_WORKSPACE";
+        private const string WorkspaceLayerName = "LASER_WORKSPACE";
         /// <summary>
         /// Curves with this name are deleted on every sync, on any layer, so user geometry must
         /// never use it.
         /// </summary>
-        private const string BlessObjectName = "LASER_SAFE_AREA";
+        private const string SafeAreaObjectName = "LASER_SAFE_AREA";
 
         public override string EnglishName => "LaserBedSafe";
 
@@ -42,10 +42,10 @@ namespace RhinoLaserGRBL.Commands
             if (doc == null || settings == null) return false;
 
             // Passing -1 means the layer is searched among top-level layers only.
-            int layerIndex = doc.Layers.FindByFullPath(BlessLayerName, -1);
+            int layerIndex = doc.Layers.FindByFullPath(WorkspaceLayerName, -1);
             if (layerIndex < 0)
             {
-                Layer layer = new() { Name = BlessLayerName, Color = Color.DarkGray, IsLocked = false };
+                Layer layer = new() { Name = WorkspaceLayerName, Color = Color.DarkGray, IsLocked = false };
                 layerIndex = doc.Layers.Add(layer);
                 if (layerIndex < 0) return false;
             }
@@ -67,7 +67,7 @@ namespace RhinoLaserGRBL.Commands
                 {
                     if (existing == null) continue;
 
-                    if (existing.Attributes.Name == BlessObjectName
+                    if (existing.Attributes.Name == SafeAreaObjectName
                         || existing.Attributes.LayerIndex == layerIndex)
                     {
                         doc.Objects.Delete(existing, true);
@@ -91,7 +91,7 @@ namespace RhinoLaserGRBL.Commands
 
                 ObjectAttributes attributes = new ObjectAttributes
                 {
-                    Name = BlessObjectName,
+                    Name = SafeAreaObjectName,
                     LayerIndex = layerIndex,
                     ColorSource = ObjectColorSource.ColorFromLayer
                 };

@@ -41,7 +41,7 @@ internal sealed class WorkspaceDisplayConduit : DisplayConduit
         }
 
         Color workspace = Color.FromArgb(105, 150, 190);
-        Color bedEdge = Color.FromArgb(190, 80, 80);
+        Color xEdge = Color.FromArgb(190, 80, 80);
         Color yEdge = Color.FromArgb(80, 165, 100);
         Color origin = Color.FromArgb(230, 180, 60);
 
@@ -50,7 +50,7 @@ internal sealed class WorkspaceDisplayConduit : DisplayConduit
         Point3d pxy = new(width, height, 0);
         Point3d py = new(0, height, 0);
 
-        e.Display.DrawLine(new Line(p0, px), bedEdge, 2);
+        e.Display.DrawLine(new Line(p0, px), xEdge, 2);
         e.Display.DrawLine(new Line(px, pxy), workspace, 2);
         e.Display.DrawLine(new Line(pxy, py), workspace, 2);
         e.Display.DrawLine(new Line(py, p0), yEdge, 2);

@@ -333,9 +333,9 @@ namespace RhinoLaserGRBL.UI;
                 // Settings.ColorRules, then saves, so every edit is persisted right away.
                 pick.ValueChanged += (_, _) =>
                 {
-                    var swatch2 = pick.Value;
-                    r.R = swatch2.Rb; r.G = swatch2.Gb; r.B = swatch2.Bb;
-                    apply.TextColor = swatch2;
+                    var picked = pick.Value;
+                    r.R = picked.Rb; r.G = picked.Gb; r.B = picked.Bb;
+                    apply.TextColor = picked;
                     Settings.Save();
                     RefreshJobRuleTextOnly();
                 };

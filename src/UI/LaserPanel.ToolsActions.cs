@@ -57,10 +57,10 @@ namespace RhinoLaserGRBL.UI
                 d.Observe("<Idle|MPos:0.000,0.000,0.000|FS:0,0>");
                 d.Observe("[OPT:V,15,255]");
                 d.Observe("[VER:1.1f.20170801:]");
-                var idv = d.Identity;
+                var identity = d.Identity;
                 // Checks that a later OPT line is merged into the identity and does not wipe it:
                 // the family must stay GRBL 1.1, with 255 RX bytes and 15 planner blocks.
-                if (idv.Family != ControllerFamily.Grbl11 || idv.Capabilities.RxBufferBytes != 255 || idv.Capabilities.PlannerBufferBlocks != 15) issues.Add("GRBL 1.1 detector / capability preservation self-test failed");
+                if (identity.Family != ControllerFamily.Grbl11 || identity.Capabilities.RxBufferBytes != 255 || identity.Capabilities.PlannerBufferBlocks != 15) issues.Add("GRBL 1.1 detector / capability preservation self-test failed");
                 // A second status report with no banner must not reset a recognised controller to
                 // a weaker identity. The check on the next line depends on this order.
                 d.Observe("<Idle|MPos:0.000,0.000,0.000|FS:0,0>");
