@@ -181,20 +181,20 @@ public sealed partial class LaserPanel : Panel
         _tabs.Pages.Add(new TabPage { Text = "TEST", Content = BuildTestTab() });
         _tabs.Pages.Add(new TabPage { Text = "IMAGE", Content = BuildImageTab() });
         _tabs.Pages.Add(new TabPage { Text = "TOOLS", Content = BuildAdvancedTab() });
-        _tabs.Pages.Add(new TabPage { Text = "⚙", Content = BuildSettingsTab() });
+        _tabs.Pages.Add(new TabPage { Text = UiSymbols.Settings, Content = BuildSettingsTab() });
         // The job page comes last so that TOOLS keeps index 4, which UpdateGlobalActionVisibility uses.
         _tabs.Pages.Add(new TabPage { Text = "JOB", Content = BuildJobTab() });
 
-        _frameButton = BigIconButton("⌗", "FRAME",
+        _frameButton = BigIconButton(UiSymbols.Frame, "FRAME",
             "Trace the outside boundary of the current job without firing the laser.",
             SmartFrame);
-        _startButton = BigIconButton("▶", "SEND",
+        _startButton = BigIconButton(UiSymbols.Play, "SEND",
             "Run preflight and send the prepared laser job to the controller.",
             SmartStart);
-        _pauseButton = BigIconButton("Ⅱ", "PAUSE",
+        _pauseButton = BigIconButton(UiSymbols.Pause, "PAUSE",
             "Pause the active GRBL stream. The same button becomes RESUME while paused.",
             PauseResumeJob);
-        _cancelButton = BigIconButton("■", "STOP",
+        _cancelButton = BigIconButton(UiSymbols.Stop, "STOP",
             "Cancel the current job, force laser output off and recover safely.",
             CancelJob);
         // All global actions start disabled until a connection and a prepared job enable them

@@ -291,7 +291,7 @@ namespace RhinoLaserGRBL.UI;
             layout.Items.Add(new StackLayoutItem(new Label { Text = title, Font = new Eto.Drawing.Font(SystemFont.Bold, fontSize), VerticalAlignment = VerticalAlignment.Top }, true));
             if (!string.IsNullOrWhiteSpace(helpText))
             {
-                var help = new Button { Text = "i", ToolTip = helpText, Width = 25, Height = 23 };
+                var help = new Button { Text = UiSymbols.Info, ToolTip = helpText, Width = 25, Height = 23 };
                 help.Click += (_, _) => Eto.Forms.MessageBox.Show(helpText, title, MessageBoxType.Information);
                 layout.Items.Add(help);
             }

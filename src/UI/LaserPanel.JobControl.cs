@@ -287,14 +287,14 @@ namespace RhinoLaserGRBL.UI
                 _streamer.Resume();
                 _jobInfo.Text = "RUNNING";
                 _progressState.Text = "RUNNING";
-                if (_pauseButton != null) _pauseButton.Text = "Ⅱ  PAUSE";
+                if (_pauseButton != null) _pauseButton.Text = UiSymbols.Pause + "  PAUSE";
             }
             else
             {
                 _streamer.Pause();
                 _jobInfo.Text = "PAUSED";
                 _progressState.Text = "PAUSED";
-                if (_pauseButton != null) _pauseButton.Text = "▶  RESUME";
+                if (_pauseButton != null) _pauseButton.Text = UiSymbols.Play + "  RESUME";
             }
         }
 

@@ -174,7 +174,7 @@ public sealed partial class LaserPanel : Panel
         _workspaceConduit.Enabled = !_workspaceConduit.Enabled;
         if (_showBedButton is not null)
         {
-            _showBedButton.Text = "▦" + (_workspaceConduit.Enabled ? "  HIDE BED" : "  SHOW BED");
+            _showBedButton.Text = UiSymbols.Workspace + (_workspaceConduit.Enabled ? "  HIDE BED" : "  SHOW BED");
         }
 
         try { RhinoDoc.ActiveDoc?.Views.Redraw(); } catch { }
@@ -190,7 +190,7 @@ public sealed partial class LaserPanel : Panel
 
         if (_showHeadButton is not null)
         {
-            _showHeadButton.Text = "◎" + (_headOverlayVisible ? "  HIDE HEAD" : "  SHOW HEAD");
+            _showHeadButton.Text = UiSymbols.Target + (_headOverlayVisible ? "  HIDE HEAD" : "  SHOW HEAD");
         }
 
         try { RhinoDoc.ActiveDoc?.Views.Redraw(); } catch { }
@@ -290,7 +290,7 @@ public sealed partial class LaserPanel : Panel
             _progress.Value = percent;
             if (_pauseButton is not null)
             {
-                _pauseButton.Text = snapshot.IsPaused ? "▶  RESUME" : "Ⅱ  PAUSE";
+                _pauseButton.Text = snapshot.IsPaused ? UiSymbols.Play + "  RESUME" : UiSymbols.Pause + "  PAUSE";
             }
 
             UpdatePrimaryButtonState();
@@ -318,7 +318,7 @@ public sealed partial class LaserPanel : Panel
             _waitingIdleCompletion = true;
             if (_pauseButton is not null)
             {
-                _pauseButton.Text = "Ⅱ  PAUSE";
+                _pauseButton.Text = UiSymbols.Pause + "  PAUSE";
             }
 
             UpdatePrimaryButtonState();
@@ -344,7 +344,7 @@ public sealed partial class LaserPanel : Panel
             _pendingDoneIds.Clear();
             if (_pauseButton is not null)
             {
-                _pauseButton.Text = "Ⅱ  PAUSE";
+                _pauseButton.Text = UiSymbols.Pause + "  PAUSE";
             }
 
             UpdatePrimaryButtonState();

@@ -26,26 +26,26 @@ namespace RhinoLaserGRBL.UI
             layout.AddRow(new Control[] { CompactField("Step mm", step, 58), CompactField("Feed", feed, 42) });
             // Jog arguments are X, Y, feed. Up and down move Y, left and right move X, and every
             // jog is relative to the current position by one step.
-            var up = IconButton("↑","Y+","Jog positive Y by the selected step.", (s,e)=>Jog(0, step.Value,feed.Value));
-            var down = IconButton("↓","Y-","Jog negative Y by the selected step.", (s,e)=>Jog(0,-step.Value,feed.Value));
-            var left = IconButton("←","X-","Jog negative X by the selected step.",(s,e)=>Jog(-step.Value,0,feed.Value));
-            var right= IconButton("→","X+","Jog positive X by the selected step.",(s,e)=>Jog(step.Value,0,feed.Value));
+            var up = IconButton(UiSymbols.Up,"Y+","Jog positive Y by the selected step.", (s,e)=>Jog(0, step.Value,feed.Value));
+            var down = IconButton(UiSymbols.Down,"Y-","Jog negative Y by the selected step.", (s,e)=>Jog(0,-step.Value,feed.Value));
+            var left = IconButton(UiSymbols.Left,"X-","Jog negative X by the selected step.",(s,e)=>Jog(-step.Value,0,feed.Value));
+            var right= IconButton(UiSymbols.Right,"X+","Jog positive X by the selected step.",(s,e)=>Jog(step.Value,0,feed.Value));
             // HOME 0,0 only moves to the work origin; machine homing is the separate HOME MACHINE
             // button below.
-            var home = IconButton("⌂","HOME 0,0","Return to the known work origin X0 Y0. This never performs automatic homing on a manual-origin profile.",GoHome);
+            var home = IconButton(UiSymbols.Home,"HOME 0,0","Return to the known work origin X0 Y0. This never performs automatic homing on a manual-origin profile.",GoHome);
             // The three arrow rows share a 108 px width so that the cross stays aligned around the
             // wider centre button.
             up.Width=down.Width=108; left.Width=right.Width=108; home.Width=120;
             layout.AddRow(null,up,null); layout.AddRow(left,home,right); layout.AddRow(null,down,null);
             layout.AddRow(new Control[]{SectionHeader("WORKSPACE / VIEW", "Show or hide the configured laser bed and live head overlays. RECREATE BED updates the locked workspace rectangle in the Rhino document to the current machine dimensions.", 8)});
-            _showBedButton = IconButton("▦", "HIDE BED", "Show or hide the configured laser workspace overlay in the Rhino viewport.", ToggleWorkspaceOverlay);
-            _showHeadButton = IconButton("◎", "HIDE HEAD", "Show or hide the live GRBL work-position marker in the Rhino viewport.", ToggleHeadOverlay);
+            _showBedButton = IconButton(UiSymbols.Workspace, "HIDE BED", "Show or hide the configured laser workspace overlay in the Rhino viewport.", ToggleWorkspaceOverlay);
+            _showHeadButton = IconButton(UiSymbols.Target, "HIDE HEAD", "Show or hide the live GRBL work-position marker in the Rhino viewport.", ToggleHeadOverlay);
             layout.AddRow(new Control[]{ _showBedButton, _showHeadButton });
-            layout.AddRow(new Control[]{ IconButton("↻", "RECREATE BED", "Create/update the locked workspace rectangle using the current configured width and height.", (s,e)=>RefreshWorkspaceFromSettings(true)) });
+            layout.AddRow(new Control[]{ IconButton(UiSymbols.Refresh, "RECREATE BED", "Create/update the locked workspace rectangle using the current configured width and height.", (s,e)=>RefreshWorkspaceFromSettings(true)) });
             layout.AddRow(new Control[]{SectionHeader("ORIGIN RECOVERY", "Manual machine: release motors, position the head physically, then set the work origin. Homing mode is only used when explicitly configured with switches.",8)});
-            layout.AddRow(new Control[]{IconButton("⌂", "HOME MACHINE", "Run machine homing only when the active profile explicitly uses limit switches.", HomeMachine)});
-            layout.AddRow(new Control[]{IconButton("◫", "RELEASE MOTORS", "Force laser off, release motors and invalidate the current position reference.", ReleaseMotors), IconButton("◎", "SET ORIGIN", "Set the current physical head position as work X0 Y0 and re-arm the manual-origin workflow.", SetHomeAndReady)});
-            layout.AddRow(new Control[]{IconButton("○", "LASER OFF", "Immediately request M5 / S0 without changing the work origin.", LaserOffNow), IconButton("!", "E-STOP", "Emergency stop: laser off, soft reset, clear the job and invalidate position.", EmergencyStopNow)});
+            layout.AddRow(new Control[]{IconButton(UiSymbols.Home, "HOME MACHINE", "Run machine homing only when the active profile explicitly uses limit switches.", HomeMachine)});
+            layout.AddRow(new Control[]{IconButton(UiSymbols.Unlock, "RELEASE MOTORS", "Force laser off, release motors and invalidate the current position reference.", ReleaseMotors), IconButton(UiSymbols.Target, "SET ORIGIN", "Set the current physical head position as work X0 Y0 and re-arm the manual-origin workflow.", SetHomeAndReady)});
+            layout.AddRow(new Control[]{IconButton(UiSymbols.LaserOff, "LASER OFF", "Immediately request M5 / S0 without changing the work origin.", LaserOffNow), IconButton(UiSymbols.EStop, "E-STOP", "Emergency stop: laser off, soft reset, clear the job and invalidate position.", EmergencyStopNow)});
             return layout;
         }
 

@@ -89,10 +89,10 @@ namespace RhinoLaserGRBL.UI
             layout.AddRow(_optimizePath);
             // This tab and the others reuse controls that are fields of the panel, so each page
             // builder must run only once. An Eto control can have only one parent.
-            layout.AddRow(IconButton("◈", "ANALYZE JOB", "Analyze the current document job and show toolpath statistics.", AnalyzeCurrentJob));
+            layout.AddRow(IconButton(UiSymbols.Analyze, "ANALYZE JOB", "Analyze the current document job and show toolpath statistics.", AnalyzeCurrentJob));
             layout.AddRow(CompactButtonPair("PREVIEW TOOLPATH", PreviewCurrentJob, "CLEAR PREVIEW", ClearToolpathPreview));
-            layout.AddRow(IconButton("<>", "VIEW G-CODE", "Open the generated G-code in the system text editor.", ViewCurrentGCode));
-            layout.AddRow(IconButton("⇩", "EXPORT .GCODE", "Export the current generated G-code to a file.", ExportCurrentGCode));
+            layout.AddRow(IconButton(UiSymbols.Code, "VIEW G-CODE", "Open the generated G-code in the system text editor.", ViewCurrentGCode));
+            layout.AddRow(IconButton(UiSymbols.Export, "EXPORT .GCODE", "Export the current generated G-code to a file.", ExportCurrentGCode));
             // A null row takes up the spare vertical space, so the rows above stay packed at the
             // top and do not stretch.
             layout.AddRow(null);
@@ -123,14 +123,14 @@ namespace RhinoLaserGRBL.UI
             layout.AddRow(SectionHeader("CONTROLLER / COMPATIBILITY", "Auto-detect uses the startup banner, realtime status and read-only $I build info. It never rewrites $20/$21/$22/$30/$32.", 9));
             layout.AddRow(_machineInfo);
             layout.AddRow(_controllerDetails);
-            layout.AddRow(IconButton("⌁", "PROBE CONTROLLER", "Request read-only controller identification and capability information.", ProbeControllerNow));
+            layout.AddRow(IconButton(UiSymbols.Connection, "PROBE CONTROLLER", "Request read-only controller identification and capability information.", ProbeControllerNow));
 
             layout.AddRow(SectionHeader("MACHINE PROFILES", "Choose a saved profile from the selector. When you select a different profile, RhinoLaserGRBL asks whether you want to load it. SAVE CURRENT updates the selected profile with the current machine settings. Use FIRST-RUN WIZARD to create a new profile.", 9));
             layout.AddRow(_homingEnabled);
             layout.AddRow(new Label { Text = "Saved profile", Wrap = WrapMode.Word });
             layout.AddRow(_machineProfileDrop);
             layout.AddRow(CompactButtonPair("SAVE CURRENT", UpdateMachineProfile, "DELETE", DeleteMachineProfile));
-            layout.AddRow(IconButton("⚙", "FIRST-RUN WIZARD / NEW PROFILE", "Create a new machine profile or run initial machine setup without changing GRBL settings automatically.", ShowFirstRunWizard));
+            layout.AddRow(IconButton(UiSymbols.Settings, "FIRST-RUN WIZARD / NEW PROFILE", "Create a new machine profile or run initial machine setup without changing GRBL settings automatically.", ShowFirstRunWizard));
             layout.AddRow(null);
             return WrapToolsPage(layout);
         }
@@ -143,9 +143,9 @@ namespace RhinoLaserGRBL.UI
             layout.AddRow(new Label { Text = "Machine ID", Wrap = WrapMode.Word });
             layout.AddRow(_licenseMachineId);
             layout.AddRow(CompactButtonPair("IMPORT LICENSE", ImportSignedLicense, "OPEN LICENSE FOLDER", OpenLicenseFolder));
-            layout.AddRow(IconButton("$", "BUY / REQUEST LICENSE", "Open the RhinoLaserGRBL licensing page at laser-licensing.example/rhinolasergrbl.", OpenLicenseWebsite));
-            layout.AddRow(IconButton("@", "SUPPORT: support@laser-licensing.example", "Open your default email application to contact RhinoLaserGRBL support.", OpenLicenseSupportEmail));
-            layout.AddRow(IconButton("×", "REMOVE LOCAL LICENSE", "Remove the signed local license file from this computer.", RemoveLocalLicense));
+            layout.AddRow(IconButton(UiSymbols.Cart, "BUY / REQUEST LICENSE", "Open the RhinoLaserGRBL licensing page at laser-licensing.example/rhinolasergrbl.", OpenLicenseWebsite));
+            layout.AddRow(IconButton(UiSymbols.Mail, "SUPPORT: support@laser-licensing.example", "Open your default email application to contact RhinoLaserGRBL support.", OpenLicenseSupportEmail));
+            layout.AddRow(IconButton(UiSymbols.Trash, "REMOVE LOCAL LICENSE", "Remove the signed local license file from this computer.", RemoveLocalLicense));
             layout.AddRow(null);
             return WrapToolsPage(layout);
         }
@@ -155,8 +155,8 @@ namespace RhinoLaserGRBL.UI
             var layout = NewToolsLayout();
             layout.AddRow(SectionHeader("DIAGNOSTICS / ABOUT", "Run local checks, export a privacy-conscious support report, and view compatibility information.", 9));
             layout.AddRow(_diagnosticsInfo);
-            layout.AddRow(IconButton("✓", "RUN SELF-CHECK", "Run local configuration, licensing and diagnostics checks.", RunSelfCheck));
-            layout.AddRow(IconButton("⇩", "EXPORT SUPPORT REPORT", "Create a support report without exporting your Rhino geometry or job G-code.", ExportSupportReport));
+            layout.AddRow(IconButton(UiSymbols.Check, "RUN SELF-CHECK", "Run local configuration, licensing and diagnostics checks.", RunSelfCheck));
+            layout.AddRow(IconButton(UiSymbols.Export, "EXPORT SUPPORT REPORT", "Create a support report without exporting your Rhino geometry or job G-code.", ExportSupportReport));
             layout.AddRow(new Label { Text = "RhinoLaserGRBL 1.0.1 UI RC2.4 • Workspace + Profile Sync" });
             layout.AddRow(SectionHeader("COMPATIBILITY", "Rhino 8 Windows. Laser-only workflow. Controller auto-detect supports GRBL 1.1 and conservative GRBL-compatible operation, with architecture prepared for grblHAL and FluidNC.", 8));
             layout.AddRow(new Label { Text = "Design → Prepare → Preview → Send → Machine" });
