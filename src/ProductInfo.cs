@@ -3,8 +3,8 @@ using System;
 namespace RhinoLaserGRBL;
 
 /// <summary>
-/// Constants here feed the session log and load message; DisplayVersion joins Version and Stage
-/// with one space.
+/// Constants here feed the session log, the load message, the ABOUT page and the support report;
+/// DisplayVersion joins Version and Stage with one space.
 /// </summary>
 internal static class ProductInfo
 {

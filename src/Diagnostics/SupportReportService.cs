@@ -33,7 +33,7 @@ namespace RhinoLaserGRBL.Diagnostics
             var sb = new StringBuilder();
             sb.AppendLine("RhinoLaserGRBL SUPPORT REPORT");
             sb.AppendLine("Generated: " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss zzz", System.Globalization.CultureInfo.InvariantCulture));
-            sb.AppendLine("Version: 1.0.1 UI RC2.4 " + "\u2022" + " Workspace + Profile Sync");
+            sb.AppendLine("Version: " + ProductInfo.DisplayVersion);
             sb.AppendLine("Assembly: " + (Assembly.GetExecutingAssembly().GetName().Version != null ? Assembly.GetExecutingAssembly().GetName().Version.ToString() : "unknown"));
             sb.AppendLine("Runtime: " + Environment.Version?.ToString());
             sb.AppendLine("OS: " + Environment.OSVersion?.ToString());

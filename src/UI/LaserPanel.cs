@@ -157,9 +157,9 @@ namespace RhinoLaserGRBL.UI
             layout.AddRow(_diagnosticsInfo);
             layout.AddRow(IconButton(UiSymbols.Check, "RUN SELF-CHECK", "Run local configuration, licensing and diagnostics checks.", RunSelfCheck));
             layout.AddRow(IconButton(UiSymbols.Export, "EXPORT SUPPORT REPORT", "Create a support report without exporting your Rhino geometry or job G-code.", ExportSupportReport));
-            layout.AddRow(new Label { Text = "RhinoLaserGRBL 1.0.1 UI RC2.4 • Workspace + Profile Sync" });
+            layout.AddRow(new Label { Text = ProductInfo.Name + " " + ProductInfo.DisplayVersion });
             layout.AddRow(SectionHeader("COMPATIBILITY", "Rhino 8 Windows. Laser-only workflow. Controller auto-detect supports GRBL 1.1 and conservative GRBL-compatible operation, with architecture prepared for grblHAL and FluidNC.", 8));
-            layout.AddRow(new Label { Text = "Design → Prepare → Preview → Send → Machine" });
+            layout.AddRow(new Label { Text = ProductInfo.Workflow });
             layout.AddRow(null);
             return WrapToolsPage(layout);
         }
