@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using RhinoLaserGRBL.Geometry;
 
 namespace RhinoLaserGRBL.Settings;
 
@@ -13,10 +14,6 @@ internal sealed class LaserSettings
     // Fallbacks for values that are missing, not a number or outside their range.
     private const string DefaultMachineName = "GRBL Laser";
     private const int DefaultBaudRate = 115200;
-    /// <summary>
-    /// Matches LaserBed: a 350 x 350 mm envelope maps to machine coordinates X0..350 / Y0..350.
-    /// </summary>
-    private const double DefaultBedMm = 350;
     /// <summary>
     /// GRBL's $30 default, so percentages map to S values without configuring the controller.
     /// </summary>
@@ -33,8 +30,8 @@ internal sealed class LaserSettings
     /// </summary>
     public string PreferredPort { get; set; } = string.Empty;
     public int BaudRate { get; set; } = DefaultBaudRate;
-    public double BedWidthMm { get; set; } = DefaultBedMm;
-    public double BedHeightMm { get; set; } = DefaultBedMm;
+    public double BedWidthMm { get; set; } = LaserBed.DefaultSafeWidth;
+    public double BedHeightMm { get; set; } = LaserBed.DefaultSafeHeight;
     public int MaxSValue { get; set; } = DefaultMaxS;
     public double TravelFeedMmMin { get; set; } = DefaultTravelFeed;
     public double CurveToleranceMm { get; set; } = DefaultCurveTolerance;
@@ -91,8 +88,8 @@ internal sealed class LaserSettings
         MachineName ??= string.Empty;
         PreferredPort ??= string.Empty;
         BaudRate = Clamp(BaudRate, 1200, 1000000);
-        BedWidthMm = Clamp(BedWidthMm, 10, 5000, DefaultBedMm);
-        BedHeightMm = Clamp(BedHeightMm, 10, 5000, DefaultBedMm);
+        BedWidthMm = Clamp(BedWidthMm, 10, 5000, LaserBed.DefaultSafeWidth);
+        BedHeightMm = Clamp(BedHeightMm, 10, 5000, LaserBed.DefaultSafeHeight);
         MaxSValue = Clamp(MaxSValue, 1, 100000);
         TravelFeedMmMin = Clamp(TravelFeedMmMin, 500, 12000, DefaultTravelFeed);
         // Zero or negative means "unset" rather than "as fine as possible", so it takes the default.

@@ -1,6 +1,7 @@
 using Rhino.Display;
 using Rhino.Geometry;
 using System.Drawing;
+using RhinoLaserGRBL.Geometry;
 
 namespace RhinoLaserGRBL.Toolpath;
 
@@ -11,8 +12,8 @@ namespace RhinoLaserGRBL.Toolpath;
 internal sealed class WorkspaceDisplayConduit : DisplayConduit
 {
     private readonly object _sync = new();
-    private double _width = 350;
-    private double _height = 350;
+    private double _width = LaserBed.DefaultSafeWidth;
+    private double _height = LaserBed.DefaultSafeHeight;
 
     public WorkspaceDisplayConduit()
     {

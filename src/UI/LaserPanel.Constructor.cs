@@ -4,6 +4,7 @@ using Rhino;
 using RhinoLaserGRBL.Controllers;
 using RhinoLaserGRBL.Diagnostics;
 using RhinoLaserGRBL.GCode;
+using RhinoLaserGRBL.Geometry;
 using RhinoLaserGRBL.GRBL;
 using RhinoLaserGRBL.Licensing;
 using RhinoLaserGRBL.Profiles;
@@ -127,8 +128,8 @@ public sealed partial class LaserPanel : Panel
         _labelPower=new NumericStepper{MinValue=1,MaxValue=100,Value=10,Width=72};
         _labelSpeed=new NumericStepper{MinValue=100,MaxValue=12000,Value=2500,Increment=100,Width=72};
         _imagePath=new TextBox{ReadOnly=true,Width=180};
-        _imageX=new NumericStepper{MinValue=0,MaxValue=350,Value=10,DecimalPlaces=1,Increment=1,Width=72};
-        _imageY=new NumericStepper{MinValue=0,MaxValue=350,Value=10,DecimalPlaces=1,Increment=1,Width=72};
+        _imageX=new NumericStepper{MinValue=0,MaxValue=LaserBed.DefaultSafeWidth,Value=10,DecimalPlaces=1,Increment=1,Width=72};
+        _imageY=new NumericStepper{MinValue=0,MaxValue=LaserBed.DefaultSafeHeight,Value=10,DecimalPlaces=1,Increment=1,Width=72};
         _imageWidth=new NumericStepper{MinValue=5,MaxValue=340,Value=80,DecimalPlaces=1,Increment=5,Width=72};
         _imageLine=new NumericStepper{MinValue=.05,MaxValue=1,Value=.1,DecimalPlaces=2,Increment=.05,Width=72};
         _imageFeed=new NumericStepper{MinValue=100,MaxValue=12000,Value=2500,DecimalPlaces=0,Increment=100,Width=72};
