@@ -707,7 +707,7 @@ namespace RhinoLaserGRBL.UI
                 // Ctrl-X soft reset. Without homing switches the new origin is taken only after
                 // the controller reboots and the reference state machine leaves ReArming;
                 // _originSet stays false until then, so motion commands are refused in between.
-                Connection.SendRealtime('\u0018');
+                Connection.SoftReset();
                 _originSet = false;
                 // ReArming blocks ReadyForMotion, since it requires Ready. _rearmPending and
                 // _rearmUnlockSent are cleared here so the unlock after the reset is sent once, by

@@ -83,7 +83,7 @@ public sealed partial class LaserPanel : Panel
 
             // Reset the controller state without issuing a line that would need
             // an immediate ACK; the actual homing command is sent after the reset.
-            Connection.SendRealtime('\u0018');
+            Connection.SoftReset();
             AppLog.Info("HOME MACHINE requested; soft reset sent before $H.");
         }
         catch (Exception ex)
