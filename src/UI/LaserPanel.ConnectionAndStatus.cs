@@ -115,11 +115,8 @@ namespace RhinoLaserGRBL.UI
         {
             try
             {
-                string materialSummary;
-                var materialCells = BuildMaterialTestCells(out materialSummary);
-                _testInfo.Text = materialCells.Count > 0
-                    ? materialSummary
-                    : materialSummary;
+                BuildMaterialTestCells(out string materialSummary);
+                _testInfo.Text = materialSummary;
             }
             catch { /* Ignore invalid intermediate values while the user is typing. */ }
         }
